@@ -4,7 +4,7 @@ using System.Linq;
 using Jotunn.Configs;
 using Jotunn.Entities;
 using Jotunn.Managers;
-using RingsOfPower.Auras;
+using Auras;
 using UnityEngine;
 
 namespace RingsOfPower
