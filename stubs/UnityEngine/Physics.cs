@@ -227,7 +227,7 @@ namespace UnityEngine
 
         static float RayCapsule(Vector3 o, Vector3 d, (Vector3 a, Vector3 b) seg, float r)
         {
-            // Marches along the ray to the first point within r of the segment.
+            // Inside the capsule: 0. Else the nearest hit on spheres of radius r at both ends and the middle.
             var c = Closest(seg.a, seg.b, o);
             if ((o - c).magnitude <= r) return 0;
             float best = -1;
