@@ -3,6 +3,8 @@ using UnityEngine;
 
 namespace Auras
 {
+    internal enum AuraAccent { Sparks, Stars, Petals, Smoke, Radiance }
+
     internal sealed class AuraDef
     {
         public string Key = "";

@@ -4,6 +4,15 @@ using UnityEngine;
 namespace RingsOfPower
 {
     /// <summary>
+    /// Each ring's index in Rings.All.
+    /// </summary>
+    internal enum RingId
+    {
+        Speed, Force, Time, Protection, Storms, Light, Fury, Invisibility, Flight, Gravity,
+        Stillness, Perception, Eternal
+    }
+
+    /// <summary>
     /// Data for one ring. Id must equal the ring's index in Rings.All, because Rings.Get indexes by
     /// it.
     /// </summary>

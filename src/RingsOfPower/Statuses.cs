@@ -41,6 +41,7 @@ namespace RingsOfPower
 		internal static bool Headless => SystemInfo.graphicsDeviceType == GraphicsDeviceType.Null;
 		public static SE_RingSpeed Speed;
 		public static StatusEffect TimeOn;
+		public static StatusEffect FlightOn, GravityOn, InvisibleOn, Seen, StillnessOn, PerceptionOn;
 
 		public static void Register()
 		{
@@ -49,6 +50,15 @@ namespace RingsOfPower
 			TimeOn = Make<StatusEffect>("RoP_TimeOn", "Power of Time",
 				"Time runs slowly for the enemies round you.", RingId.Time);
 			TimeOn.m_stopMessage = "Time runs as it should again";
+			FlightOn = Make<StatusEffect>("RoP_FlightOn", "Power of Flight", "You fly.", RingId.Flight);
+			GravityOn = Make<StatusEffect>("RoP_GravityOn", "Power of Gravity", "You float.", RingId.Gravity);
+			InvisibleOn = Make<StatusEffect>("RoP_InvisibleOn", "Power of Invisibility",
+				"Enemies do not see you.", RingId.Invisibility);
+			Seen = Make<StatusEffect>("RoP_Seen", "Seen", "You have been seen.", RingId.Invisibility);
+			StillnessOn = Make<StatusEffect>("RoP_StillnessOn", "Power of Stillness",
+				"The world stands still round you.", RingId.Stillness);
+			PerceptionOn = Make<StatusEffect>("RoP_PerceptionOn", "Power of Perception",
+				"The world slows round you.", RingId.Perception);
 
 			SlowTime.Register();
 			Protection.Register();

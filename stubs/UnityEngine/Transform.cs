@@ -93,14 +93,4 @@ namespace UnityEngine
 
         public new string name { get => gameObject.name; set => gameObject.name = value; }
     }
-
-    public class RectTransform : Transform
-    {
-        public Vector2 anchorMin, anchorMax, pivot, anchoredPosition, sizeDelta;
-        public void SetSizeWithCurrentAnchors(RectTransform.Axis axis, float size)
-        {
-            if (axis == Axis.Horizontal) sizeDelta.x = size; else sizeDelta.y = size;
-        }
-        public enum Axis { Horizontal, Vertical }
-    }
 }

@@ -1,0 +1,550 @@
+// Stand-in for the game's characters, items and status effects: a plain host that lets the
+// mod's code run. It is no copy of the game; members are those the mod calls, written from
+// its calls.
+using System;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public class Character : MonoBehaviour
+{
+    private static readonly List<Character> s_characters = new List<Character>();
+
+    public string m_name = "";
+    public bool m_boss;
+    public float m_health = 100f;
+    public float m_speed = 4f;
+    public float m_runSpeed = 7f;
+    public float m_jumpForce = 8f;
+    protected ZNetView m_nview;
+    protected Rigidbody m_body;
+    protected Vector3 m_moveDir;
+    protected bool m_run;
+    protected Quaternion m_lookYaw = Quaternion.identity;
+    protected GameObject m_visual;
+    protected LODGroup m_lodGroup;
+    protected float m_lastGroundTouch;
+    protected float m_maxAirAltitude;
+    protected SEMan m_seman;
+    protected int m_level = 1;
+    protected bool m_swimming;
+
+    public static List<Character> GetAllCharacters() => s_characters;
+
+    public static void GetCharactersInRange(Vector3 point, float radius, List<Character> characters)
+    {
+        foreach (var c in s_characters)
+            if (Vector3.Distance(c.transform.position, point) < radius) characters.Add(c);
+    }
+
+    protected virtual void Awake()
+    {
+        s_characters.Add(this);
+        m_nview = GetComponent<ZNetView>();
+        m_body = GetComponent<Rigidbody>();
+        m_seman = new SEMan(this, m_nview);
+        var visual = transform.Find("Visual");
+        if (visual) m_visual = visual.gameObject;
+    }
+
+    protected virtual void OnDestroy() => s_characters.Remove(this);
+
+    protected virtual void FixedUpdate()
+    {
+        float dt = Time.fixedDeltaTime;
+        m_seman.Update(dt);
+        UpdateMotion(dt);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void UpdateMotion(float dt)
+    {
+        if (IsSwimming()) UpdateSwimming(dt);
+        else UpdateWalking(dt);
+        UpdateEyeRotation();
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void UpdateWalking(float dt)
+    {
+        float speed = m_run ? m_runSpeed : m_speed;
+        m_seman.ApplyStatusEffectSpeedMods(ref speed, m_moveDir);
+        if (m_body)
+        {
+            var v = m_moveDir * speed;
+            m_body.linearVelocity = new Vector3(v.x, m_body.linearVelocity.y, v.z);
+        }
+        if (IsOnGround())
+        {
+            // A fall ends on landing: its height is the fall damage the effects may change.
+            float fall = m_maxAirAltitude - transform.position.y;
+            if (m_lastGroundTouch > 0.1f && fall > 4f)
+            {
+                float damage = (fall - 4f) * 8f;
+                m_seman.ModifyFallDamage(damage, ref damage);
+                m_health -= damage;
+            }
+            m_lastGroundTouch = 0f;
+            m_maxAirAltitude = transform.position.y;
+        }
+        else
+        {
+            m_lastGroundTouch += dt;
+            m_maxAirAltitude = Mathf.Max(m_maxAirAltitude, transform.position.y);
+        }
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void UpdateSwimming(float dt)
+    {
+        if (m_body) m_body.linearVelocity = m_moveDir * m_speed * 0.5f;
+        m_maxAirAltitude = transform.position.y;
+    }
+
+    protected void UpdateEyeRotation() { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Damage(HitData hit)
+    {
+        if (IsDead()) return;
+        m_seman.OnDamaged(hit, hit.GetAttacker());
+        m_health -= hit.GetTotalDamage();
+        if (m_body && hit.m_pushForce > 0f) m_body.AddForce(hit.m_dir * hit.m_pushForce, ForceMode.VelocityChange);
+        if (m_health <= 0f) { m_health = 0f; OnDeath(); }
+    }
+
+    protected virtual void OnDeath()
+    {
+        var drop = GetComponent<CharacterDrop>();
+        if (drop) drop.DropAll(transform.position);
+        ZNetScene.instance.Destroy(gameObject);
+    }
+
+    public bool IsDead() => m_health <= 0f;
+    public bool IsOwner() => m_nview == null || m_nview.IsOwner();
+    public bool IsBoss() => m_boss;
+    public virtual bool IsPlayer() => false;
+    public bool IsOnGround() => transform.position.y <= Physics.groundLevel + 0.05f;
+    public bool IsSwimming() => m_swimming;
+    public float GetRadius() => 0.5f;
+    public float GetMass() => m_body ? m_body.mass : 50f;
+    public Vector3 GetCenterPoint() => transform.position + Vector3.up;
+    public Vector3 GetEyePoint() => transform.position + Vector3.up * 1.7f;
+    public Vector3 GetLookDir() => m_lookYaw * Vector3.forward;
+    public SEMan GetSEMan() => m_seman;
+    public BaseAI GetBaseAI() => GetComponent<BaseAI>();
+    public Collider GetCollider() => GetComponent<Collider>();
+    public ZDOID GetZDOID() => m_nview ? m_nview.GetZDO().m_uid : default;
+    public int GetLevel() => m_level;
+    public void SetLevel(int level) => m_level = level;
+    public void SetMoveDir(Vector3 dir) => m_moveDir = dir;
+    public void SetRun(bool run) => m_run = run;
+    public void SetSwimming(bool swimming) => m_swimming = swimming;
+    public float GetHealth() => m_health;
+    public virtual bool IsPVPEnabled() => false;
+    public virtual bool IsTeleporting() => false;
+    public virtual bool IsEncumbered() => false;
+    public virtual bool InGhostMode() => false;
+    public virtual bool IsDebugFlying() => false;
+    public virtual bool IsAttached() => false;
+    public virtual bool IsStaggering() => false;
+    public virtual bool IsBlocking() => false;
+    public virtual bool InDodge() => false;
+    public virtual bool InAttack() => false;
+    public virtual bool HaveStamina(float amount = 0f) => true;
+    public virtual void UseStamina(float amount) { }
+    public virtual void AddNoise(float range) { }
+    public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) { }
+}
+
+public class Humanoid : Character
+{
+    protected Inventory m_inventory = new Inventory();
+    protected ItemDrop.ItemData m_rightItem;
+    protected ItemDrop.ItemData m_utilityItem;
+    protected Attack m_currentAttack;
+    protected bool m_currentAttackIsSecondary;
+    protected bool m_handItemsHidden;
+
+    public Inventory GetInventory() => m_inventory;
+
+    /// <summary>Wears a Utility item or takes another in the right hand, with its equip effect.</summary>
+    public bool EquipItem(ItemDrop.ItemData item)
+    {
+        if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Utility)
+        {
+            if (m_utilityItem != null) UnequipItem(m_utilityItem);
+            m_utilityItem = item;
+        }
+        else
+        {
+            if (m_rightItem != null) UnequipItem(m_rightItem);
+            m_rightItem = item;
+        }
+        item.m_equipped = true;
+        if (item.m_shared.m_equipStatusEffect) m_seman.AddStatusEffect(item.m_shared.m_equipStatusEffect);
+        return true;
+    }
+
+    public void UnequipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
+    {
+        if (item == null || !item.m_equipped) return;
+        if (m_utilityItem == item) m_utilityItem = null;
+        if (m_rightItem == item) m_rightItem = null;
+        item.m_equipped = false;
+        if (item.m_shared.m_equipStatusEffect) m_seman.RemoveStatusEffect(item.m_shared.m_equipStatusEffect.NameHash());
+    }
+
+    public ItemDrop.ItemData GetRightItem() => m_rightItem;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool HideHandItems(bool onlyRightHand = false, bool animation = true)
+    {
+        if (m_handItemsHidden || m_rightItem == null) return false;
+        m_handItemsHidden = true;
+        return true;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ShowHandItems(bool onlyRightHand = false, bool animation = true) => m_handItemsHidden = false;
+
+    /// <summary>Starts the right hand's attack, which triggers at once.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool StartAttack(Character target, bool secondaryAttack)
+    {
+        if (m_rightItem == null || IsDead()) return false;
+        m_currentAttackIsSecondary = secondaryAttack;
+        m_currentAttack = (secondaryAttack ? m_rightItem.m_shared.m_secondaryAttack : m_rightItem.m_shared.m_attack).Clone();
+        m_currentAttack.Start(this, m_rightItem);
+        return true;
+    }
+}
+
+public class Player : Humanoid
+{
+    public static Player m_localPlayer;
+    private static readonly List<Player> s_players = new List<Player>();
+    public string m_playerName = "Player";
+    public readonly List<string> m_messages = new List<string>();
+
+    public static List<Player> GetAllPlayers() => s_players;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    protected override void Awake()
+    {
+        base.Awake();
+        s_players.Add(this);
+    }
+
+    protected override void OnDestroy()
+    {
+        base.OnDestroy();
+        s_players.Remove(this);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Update()
+    {
+        if (this != m_localPlayer || !TakeInput()) return;
+        if (ZInput.GetButton("Attack")) StartAttack(null, false);
+        if (ZInput.GetButton("SecondaryAttack")) StartAttack(null, true);
+    }
+
+    private bool TakeInput() => !Jotunn.Managers.GUIManager.InputBlocked;
+
+    public override bool IsPlayer() => true;
+    public string GetPlayerName() => m_playerName;
+
+    public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
+    {
+        m_messages.Add(msg);
+        MessageHud.instance?.ShowMessage(type, msg);
+    }
+
+    protected override void OnDeath() => m_health = 0f;
+}
+
+public class ItemDrop : MonoBehaviour
+{
+    public ItemData m_itemData = new ItemData();
+
+    public class ItemData
+    {
+        public enum ItemType { None, Material, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Chest, Ammo, Customization, Legs, Hands, Trophy, TwoHandedWeapon, Torch, Misc, Shoulder, Utility, Tool, Attach_Atgeir, Fish, TwoHandedWeaponLeft, AmmoNonEquipable }
+
+        public GameObject m_dropPrefab;
+        public bool m_equipped;
+        public int m_stack = 1;
+        public SharedData m_shared = new SharedData();
+
+        public ItemData Clone()
+        {
+            var copy = (ItemData)MemberwiseClone();
+            copy.m_equipped = false;
+            return copy;
+        }
+
+        public class SharedData
+        {
+            public string m_name = "";
+            public string m_description = "";
+            public ItemType m_itemType;
+            public float m_armor, m_armorPerLevel, m_weight = 1f;
+            public int m_maxQuality = 1, m_maxStackSize = 1, m_value;
+            public bool m_useDurability, m_teleportable = true;
+            public StatusEffect m_setStatusEffect, m_equipStatusEffect;
+            public string m_setName = "";
+            public Sprite[] m_icons = new Sprite[0];
+            public HitData.DamageTypes m_damages, m_damagesPerLevel;
+            public Attack m_attack = new Attack();
+            public Attack m_secondaryAttack = new Attack();
+        }
+    }
+}
+
+public class Inventory
+{
+    private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
+
+    public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
+
+    /// <summary>Adds a copy of the prefab's item, or grows a stack of it.</summary>
+    public bool AddItem(GameObject prefab, int amount)
+    {
+        var drop = prefab.GetComponent<ItemDrop>();
+        if (drop == null) return false;
+        var item = drop.m_itemData.Clone();
+        item.m_dropPrefab = prefab;
+        item.m_stack = amount;
+        m_inventory.Add(item);
+        return true;
+    }
+
+    public bool RemoveItem(ItemDrop.ItemData item) => m_inventory.Remove(item);
+}
+
+public class StatusEffect : ScriptableObject
+{
+    public string m_name = "";
+    public string m_tooltip = "";
+    public string m_stopMessage = "";
+    public Sprite m_icon;
+    public float m_ttl;
+    public EffectList m_startEffects = new EffectList();
+    protected Character m_character;
+    protected float m_time;
+    private GameObject[] m_startEffectInstances = new GameObject[0];
+
+    public int NameHash() => name.GetStableHashCode();
+
+    public virtual void Setup(Character character)
+    {
+        m_character = character;
+        m_startEffectInstances = m_startEffects.Create(character.GetCenterPoint(), character.transform.rotation, character.transform);
+    }
+
+    public virtual void UpdateStatusEffect(float dt) => m_time += dt;
+    public virtual bool IsDone() => m_ttl > 0f && m_time > m_ttl;
+    public virtual void Stop()
+    {
+        foreach (var instance in m_startEffectInstances) if (instance) Destroy(instance);
+        if (!string.IsNullOrEmpty(m_stopMessage)) m_character?.Message(MessageHud.MessageType.TopLeft, m_stopMessage);
+    }
+    public virtual void OnDestroy() { }
+    public virtual string GetIconText() => m_ttl > 0f ? Mathf.CeilToInt(m_ttl - m_time).ToString() : "";
+    public virtual void OnDamaged(HitData hit, Character attacker) { }
+    public virtual void ModifySpeed(float baseSpeed, ref float speed, Character character, Vector3 dir) { }
+    public virtual void ModifyJump(Vector3 baseJump, ref Vector3 jump) { }
+    public virtual void ModifyFallDamage(float baseDamage, ref float damage) { }
+    public StatusEffect CreateCopy() => (StatusEffect)Instantiate(this);
+}
+
+public class SE_Stats : StatusEffect
+{
+    public float m_fallDamageModifier;
+    public float m_maxMaxFallSpeed;
+    public float m_speedModifier;
+    public float m_jumpModifier;
+
+    public override void ModifySpeed(float baseSpeed, ref float speed, Character character, Vector3 dir) => speed += baseSpeed * m_speedModifier;
+    public override void ModifyFallDamage(float baseDamage, ref float damage) => damage += baseDamage * m_fallDamageModifier;
+}
+
+public class SEMan
+{
+    public static readonly int s_statusEffectFrost = "Frost".GetStableHashCode();
+    private readonly Character m_character;
+    private readonly List<StatusEffect> m_statusEffects = new List<StatusEffect>();
+
+    public SEMan(Character character, ZNetView nview) => m_character = character;
+
+    public List<StatusEffect> GetStatusEffects() => m_statusEffects;
+
+    public StatusEffect AddStatusEffect(StatusEffect statusEffect, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f)
+    {
+        var have = GetStatusEffect(statusEffect.NameHash());
+        if (have != null) return have;
+        var copy = statusEffect.CreateCopy();
+        m_statusEffects.Add(copy);
+        copy.Setup(m_character);
+        return copy;
+    }
+
+    public StatusEffect AddStatusEffect(int nameHash, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f)
+    {
+        var effect = ObjectDB.instance ? ObjectDB.instance.GetStatusEffect(nameHash) : null;
+        return effect ? AddStatusEffect(effect, resetTime) : null;
+    }
+
+    public bool RemoveStatusEffect(int nameHash, bool quiet = false)
+    {
+        var effect = GetStatusEffect(nameHash);
+        if (effect == null) return false;
+        m_statusEffects.Remove(effect);
+        effect.Stop();
+        effect.OnDestroy();
+        return true;
+    }
+
+    public bool RemoveStatusEffect(StatusEffect effect, bool quiet = false) => RemoveStatusEffect(effect.NameHash(), quiet);
+
+    public StatusEffect GetStatusEffect(int nameHash) => m_statusEffects.Find(e => e.NameHash() == nameHash);
+    public bool HaveStatusEffect(int nameHash) => GetStatusEffect(nameHash) != null;
+
+    public void Update(float dt)
+    {
+        foreach (var effect in m_statusEffects.ToArray())
+        {
+            effect.UpdateStatusEffect(dt);
+            if (effect.IsDone()) RemoveStatusEffect(effect.NameHash());
+        }
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ApplyStatusEffectSpeedMods(ref float speed, Vector3 dir)
+    {
+        float baseSpeed = speed;
+        foreach (var effect in m_statusEffects) effect.ModifySpeed(baseSpeed, ref speed, m_character, dir);
+    }
+
+    public void ModifyJump(Vector3 baseJump, ref Vector3 jump)
+    {
+        foreach (var effect in m_statusEffects) effect.ModifyJump(baseJump, ref jump);
+    }
+
+    public void ModifyFallDamage(float baseDamage, ref float damage)
+    {
+        foreach (var effect in m_statusEffects) effect.ModifyFallDamage(baseDamage, ref damage);
+    }
+
+    public void OnDamaged(HitData hit, Character attacker)
+    {
+        foreach (var effect in m_statusEffects.ToArray()) effect.OnDamaged(hit, attacker);
+    }
+}
+
+public class HitData
+{
+    public enum HitType { Undefined, EnemyHit, PlayerHit, Fall, Drowning, Burning, Freezing, Poisoned, Water, Smoke, EdgeOfWorld, Impact, Cart, Tree, Self, Structural, Turret, Boat, Stalagtite, Catapult, CinderFire, AshlandsOcean }
+
+    public struct DamageTypes
+    {
+        public float m_damage, m_blunt, m_slash, m_pierce, m_chop, m_pickaxe, m_fire, m_frost, m_lightning, m_poison, m_spirit;
+
+        public float GetTotalDamage() => m_damage + m_blunt + m_slash + m_pierce + m_fire + m_frost + m_lightning + m_poison + m_spirit;
+
+        public void Modify(float multiplier)
+        {
+            m_damage *= multiplier; m_blunt *= multiplier; m_slash *= multiplier; m_pierce *= multiplier;
+            m_chop *= multiplier; m_pickaxe *= multiplier; m_fire *= multiplier; m_frost *= multiplier;
+            m_lightning *= multiplier; m_poison *= multiplier; m_spirit *= multiplier;
+        }
+    }
+
+    public DamageTypes m_damage;
+    public Vector3 m_point;
+    public Vector3 m_dir;
+    public float m_pushForce;
+    public float m_staggerMultiplier = 1f;
+    public bool m_dodgeable, m_blockable, m_ranged;
+    public HitType m_hitType;
+    public Skills.SkillType m_skill;
+    public float m_skillRaiseAmount = 1f;
+    private Character m_attacker;
+
+    public void SetAttacker(Character attacker) => m_attacker = attacker;
+    public Character GetAttacker() => m_attacker;
+    public void ApplyModifier(float multiplier) => m_damage.Modify(multiplier);
+    public float GetTotalDamage() => m_damage.GetTotalDamage();
+}
+
+public static class Skills
+{
+    public enum SkillType { None, Swords, Knives, Clubs, Polearms, Spears, Blocking, Axes, Bows, ElementalMagic, BloodMagic, Unarmed, Pickaxes, WoodCutting, Crossbows }
+}
+
+public class Attack
+{
+    public string m_attackAnimation = "";
+    public float m_attackStamina, m_attackEitr, m_attackHealth;
+    public GameObject m_attackProjectile;
+    protected Humanoid m_character;
+    protected ItemDrop.ItemData m_weapon;
+
+    public Attack Clone() => (Attack)MemberwiseClone();
+
+    public void Start(Humanoid character, ItemDrop.ItemData weapon)
+    {
+        m_character = character;
+        m_weapon = weapon;
+        OnAttackTrigger();
+    }
+
+    /// <summary>Fires the attack's projectile from the attacker's eyes, along its look.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnAttackTrigger()
+    {
+        if (!m_attackProjectile) return;
+        var shot = UnityEngine.Object.Instantiate(m_attackProjectile, m_character.GetEyePoint(), Quaternion.identity);
+        var projectile = shot.GetComponent<Projectile>();
+        if (projectile) projectile.Setup(m_character, m_character.GetLookDir() * 20f, -1f, new HitData { m_damage = m_weapon.m_shared.m_damages }, m_weapon, null);
+    }
+}
+
+public class CharacterDrop : MonoBehaviour
+{
+    public List<Drop> m_drops = new List<Drop>();
+
+    public class Drop
+    {
+        public GameObject m_prefab;
+        public int m_amountMin = 1, m_amountMax = 1;
+        public float m_chance = 1f;
+    }
+
+    public void DropAll(Vector3 at)
+    {
+        foreach (var drop in m_drops)
+            if (drop.m_prefab) Instantiate(drop.m_prefab, at + Vector3.up * 0.5f, Quaternion.identity);
+    }
+}
+
+public class CharacterAnimEvent : MonoBehaviour, IMonoUpdater
+{
+    private Character m_character;
+    private Animator m_animator;
+
+    private void Awake()
+    {
+        m_character = GetComponentInParent<Character>();
+        m_animator = GetComponent<Animator>();
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void CustomFixedUpdate(float deltaTime) { }
+    public void CustomUpdate(float deltaTime, float time) { }
+    public void CustomLateUpdate(float deltaTime) { }
+}
+
+public class VisEquipment : MonoBehaviour { }
+public class ZSyncAnimation : MonoBehaviour { }
