@@ -94,7 +94,8 @@ namespace UnityEngine
         {
             public bool enabled;
             public MinMaxCurve strength = 1f;
-            public float frequency = 0.5f, damping;
+            public float frequency = 0.5f;
+            public bool damping;
             public MinMaxCurve scrollSpeed;
             public int octaveCount = 1;
             public ParticleSystemNoiseQuality quality;

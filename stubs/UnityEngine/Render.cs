@@ -13,6 +13,7 @@ namespace UnityEngine
 
     public class Shader : Object
     {
+        public bool isSupported => true;
         static readonly Dictionary<string, int> s_ids = new Dictionary<string, int>();
         /// <summary>Finds a loaded shader by name; the stand-in makes one on first ask.</summary>
         public static Shader Find(string name)
@@ -126,7 +127,7 @@ namespace UnityEngine
 
     public class Renderer : Component
     {
-        public bool enabled = true;
+        public bool enabled = true, forceRenderingOff;
         public Material[] sharedMaterials = new Material[0];
         public Material sharedMaterial
         {
@@ -158,6 +159,25 @@ namespace UnityEngine
         public Mesh sharedMesh;
         public Transform[] bones = new Transform[0];
         public Transform rootBone;
+        public Bounds localBounds;
+        public bool updateWhenOffscreen;
+        public SkinQuality quality;
+        readonly Dictionary<int, float> _weights = new Dictionary<int, float>();
+        public float GetBlendShapeWeight(int index) => _weights.TryGetValue(index, out float w) ? w : 0f;
+        public void SetBlendShapeWeight(int index, float weight) => _weights[index] = weight;
+    }
+
+    public enum SkinQuality { Auto, Bone1, Bone2, Bone4 = 4 }
+
+    public class Camera : Behaviour
+    {
+        public float fieldOfView = 65f;
+    }
+
+    public static class SystemInfo
+    {
+        /// <summary>The host draws nothing, so it reports no graphics device, as a dedicated server does.</summary>
+        public static Rendering.GraphicsDeviceType graphicsDeviceType = Rendering.GraphicsDeviceType.Null;
     }
 
     public class Light : Behaviour
@@ -188,7 +208,7 @@ namespace UnityEngine
     public class AudioSource : Behaviour
     {
         public AudioClip clip;
-        public float volume = 1f, pitch = 1f;
+        public float volume = 1f, pitch = 1f, spatialBlend;
         public bool loop, isPlaying;
         public void Play() => isPlaying = true;
         public void Stop() => isPlaying = false;
@@ -266,4 +286,5 @@ namespace UnityEngine.Rendering
     public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
     public enum LightProbeUsage { Off, BlendProbes }
     public enum ReflectionProbeUsage { Off, BlendProbes }
+    public enum GraphicsDeviceType { Null = 4 }
 }
