@@ -6,12 +6,13 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public class Character : MonoBehaviour
+public class Character : MonoBehaviour, IMonoUpdater
 {
     private static readonly List<Character> s_characters = new List<Character>();
 
     public string m_name = "";
     public bool m_boss;
+    public string m_defeatSetGlobalKey = "";
     public float m_health = 100f;
     public float m_speed = 4f;
     public float m_runSpeed = 7f;
@@ -40,6 +41,7 @@ public class Character : MonoBehaviour
     protected virtual void Awake()
     {
         s_characters.Add(this);
+        MonoUpdaters.s_updaters.Add(this);
         m_nview = GetComponent<ZNetView>();
         m_body = GetComponent<Rigidbody>();
         m_seman = new SEMan(this, m_nview);
@@ -47,14 +49,20 @@ public class Character : MonoBehaviour
         if (visual) m_visual = visual.gameObject;
     }
 
-    protected virtual void OnDestroy() => s_characters.Remove(this);
-
-    protected virtual void FixedUpdate()
+    protected virtual void OnDestroy()
     {
-        float dt = Time.fixedDeltaTime;
+        s_characters.Remove(this);
+        MonoUpdaters.s_updaters.Remove(this);
+    }
+
+    public void CustomFixedUpdate(float dt)
+    {
         m_seman.Update(dt);
         UpdateMotion(dt);
     }
+
+    public void CustomUpdate(float deltaTime, float time) { }
+    public void CustomLateUpdate(float deltaTime) { }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateMotion(float dt)
@@ -133,7 +141,7 @@ public class Character : MonoBehaviour
     public Vector3 GetLookDir() => m_lookYaw * Vector3.forward;
     public SEMan GetSEMan() => m_seman;
     public BaseAI GetBaseAI() => GetComponent<BaseAI>();
-    public Collider GetCollider() => GetComponent<Collider>();
+    public CapsuleCollider GetCollider() => GetComponent<CapsuleCollider>();
     public ZDOID GetZDOID() => m_nview ? m_nview.GetZDO().m_uid : default;
     public int GetLevel() => m_level;
     public void SetLevel(int level) => m_level = level;
@@ -225,6 +233,7 @@ public class Player : Humanoid
     public static Player m_localPlayer;
     private static readonly List<Player> s_players = new List<Player>();
     public string m_playerName = "Player";
+    public EffectList m_dodgeEffects = new EffectList();
     public readonly List<string> m_messages = new List<string>();
 
     public static List<Player> GetAllPlayers() => s_players;
@@ -329,6 +338,7 @@ public class StatusEffect : ScriptableObject
     public string m_tooltip = "";
     public string m_stopMessage = "";
     public Sprite m_icon;
+    public bool m_cooldownIcon;
     public float m_ttl;
     public EffectList m_startEffects = new EffectList();
     protected Character m_character;
@@ -345,6 +355,8 @@ public class StatusEffect : ScriptableObject
 
     public virtual void UpdateStatusEffect(float dt) => m_time += dt;
     public virtual bool IsDone() => m_ttl > 0f && m_time > m_ttl;
+    public float GetRemaningTime() => m_ttl - m_time;
+    public void ResetTime() => m_time = 0f;
     public virtual void Stop()
     {
         foreach (var instance in m_startEffectInstances) if (instance) Destroy(instance);
@@ -380,9 +392,10 @@ public class SEMan
 
     public List<StatusEffect> GetStatusEffects() => m_statusEffects;
 
-    public StatusEffect AddStatusEffect(StatusEffect statusEffect, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f)
+    public StatusEffect AddStatusEffect(StatusEffect statusEffect, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f, int variant = -1)
     {
         var have = GetStatusEffect(statusEffect.NameHash());
+        if (have != null && resetTime) have.ResetTime();
         if (have != null) return have;
         var copy = statusEffect.CreateCopy();
         m_statusEffects.Add(copy);
@@ -390,7 +403,7 @@ public class SEMan
         return copy;
     }
 
-    public StatusEffect AddStatusEffect(int nameHash, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f)
+    public StatusEffect AddStatusEffect(int nameHash, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f, int variant = -1)
     {
         var effect = ObjectDB.instance ? ObjectDB.instance.GetStatusEffect(nameHash) : null;
         return effect ? AddStatusEffect(effect, resetTime) : null;
@@ -520,6 +533,7 @@ public class CharacterDrop : MonoBehaviour
         public GameObject m_prefab;
         public int m_amountMin = 1, m_amountMax = 1;
         public float m_chance = 1f;
+        public bool m_onePerPlayer, m_levelMultiplier = true, m_dontScale;
     }
 
     public void DropAll(Vector3 at)
@@ -546,5 +560,20 @@ public class CharacterAnimEvent : MonoBehaviour, IMonoUpdater
     public void CustomLateUpdate(float deltaTime) { }
 }
 
-public class VisEquipment : MonoBehaviour { }
-public class ZSyncAnimation : MonoBehaviour { }
+public class SE_Shield : StatusEffect
+{
+    public EffectList m_hitEffects = new EffectList(), m_breakEffects = new EffectList();
+}
+
+public class VisEquipment : MonoBehaviour
+{
+    public int m_modelIndex;
+    public int GetModelIndex() => m_modelIndex;
+}
+
+public class ZSyncAnimation : MonoBehaviour
+{
+    public readonly Dictionary<int, float> m_floats = new Dictionary<int, float>();
+    public static int GetHash(string name) => name.GetStableHashCode();
+    public void SetFloat(int hash, float value) => m_floats[hash] = value;
+}

@@ -238,7 +238,10 @@ public class GameCamera : MonoBehaviour
 {
     public static GameCamera instance;
     public float m_fov = 65f;
+    public float m_tempFov, m_tempFovTime;
     private void Awake() => instance = this;
+    public void SetTempFOV(float fov, float time) { m_tempFov = fov; m_tempFovTime = time; }
+    public void ResetTempFOV() => m_tempFov = 0f;
     public void AddShake(Vector3 point, float range, float strength, bool continous) { }
 }
 

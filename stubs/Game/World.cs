@@ -34,6 +34,23 @@ public interface IUpdateAI : IMonoUpdater
 public interface Interactable { bool Interact(Humanoid user, bool hold, bool alt); }
 public interface Hoverable { string GetHoverText(); string GetHoverName(); }
 
+/// <summary>Keeps the updaters that exist and runs them each step through MonoUpdatersExtra.</summary>
+public class MonoUpdaters : MonoBehaviour
+{
+    public static readonly List<IMonoUpdater> s_updaters = new List<IMonoUpdater>();
+    public static readonly List<IUpdateAI> s_ais = new List<IUpdateAI>();
+    private readonly List<IMonoUpdater> m_container = new List<IMonoUpdater>();
+    private readonly List<IUpdateAI> m_aiContainer = new List<IUpdateAI>();
+
+    private void FixedUpdate()
+    {
+        MonoUpdatersExtra.UpdateAI(m_aiContainer, s_ais, Time.fixedDeltaTime);
+        MonoUpdatersExtra.CustomFixedUpdate(m_container, s_updaters, Time.fixedDeltaTime);
+    }
+
+    private void Update() => MonoUpdatersExtra.CustomUpdate(m_container, s_updaters, Time.deltaTime, Time.time);
+}
+
 /// <summary>Runs the updaters in the lists the game keeps.</summary>
 public static class MonoUpdatersExtra
 {
@@ -70,7 +87,13 @@ public class BaseAI : MonoBehaviour, IUpdateAI
     public float m_viewRange = 30f;
     public float m_hearRange = 20f;
 
-    protected virtual void Awake() => m_character = GetComponent<Character>();
+    protected virtual void Awake()
+    {
+        m_character = GetComponent<Character>();
+        MonoUpdaters.s_ais.Add(this);
+    }
+
+    protected virtual void OnDestroy() => MonoUpdaters.s_ais.Remove(this);
 
     public static bool IsEnemy(Character a, Character b) => a != b && a.IsPlayer() != b.IsPlayer();
 
@@ -147,6 +170,7 @@ public class Projectile : MonoBehaviour
     public float m_gravity;
     public float m_ttl = 4f;
     public float m_aoe;
+    public HitData.DamageTypes m_damage;
     public GameObject m_spawnOnHit;
     public EffectList m_hitEffects = new EffectList();
     private Vector3 m_vel;
@@ -160,6 +184,7 @@ public class Projectile : MonoBehaviour
         m_owner = owner;
         m_vel = velocity;
         m_originalHitData = hitData;
+        if (hitData != null) m_damage = hitData.m_damage;
         if (velocity.sqrMagnitude > 0f) transform.rotation = Quaternion.LookRotation(velocity);
     }
 
@@ -182,12 +207,118 @@ public class Projectile : MonoBehaviour
             m_originalHitData.m_point = transform.position;
             m_originalHitData.m_dir = m_vel.normalized;
             m_originalHitData.SetAttacker(m_owner);
+            m_originalHitData.m_damage = m_damage;
             hit.Damage(m_originalHitData);
         }
         m_hitEffects.Create(transform.position, transform.rotation);
         if (m_spawnOnHit) Instantiate(m_spawnOnHit, transform.position, transform.rotation);
         ZNetScene.instance.Destroy(gameObject);
     }
+
+    public Vector3 GetVelocity() => m_vel;
+}
+
+/// <summary>An area that hurts the characters inside it once a second while it lasts.</summary>
+public class Aoe : MonoBehaviour, IMonoUpdater
+{
+    public float m_radius = 4f;
+    public float m_ttl = 4f;
+    public HitData.DamageTypes m_damage;
+    private float m_hitTimer;
+
+    private void Awake() => MonoUpdaters.s_updaters.Add(this);
+    private void OnDestroy() => MonoUpdaters.s_updaters.Remove(this);
+
+    public void CustomFixedUpdate(float deltaTime)
+    {
+        m_ttl -= deltaTime;
+        m_hitTimer -= deltaTime;
+        if (m_hitTimer <= 0f)
+        {
+            m_hitTimer = 1f;
+            var inside = new List<Character>();
+            Character.GetCharactersInRange(transform.position, m_radius, inside);
+            foreach (var c in inside) c.Damage(new HitData { m_damage = m_damage, m_point = c.GetCenterPoint() });
+        }
+        if (m_ttl <= 0f) ZNetScene.instance.Destroy(gameObject);
+    }
+
+    public void CustomUpdate(float deltaTime, float time) { }
+    public void CustomLateUpdate(float deltaTime) { }
+}
+
+/// <summary>Swims or flies ahead at its speed.</summary>
+public class Fish : MonoBehaviour, IMonoUpdater
+{
+    public float m_speed = 1f;
+    private void Awake() => MonoUpdaters.s_updaters.Add(this);
+    private void OnDestroy() => MonoUpdaters.s_updaters.Remove(this);
+    public void CustomFixedUpdate(float deltaTime) => transform.position += transform.forward * m_speed * deltaTime;
+    public void CustomUpdate(float deltaTime, float time) { }
+    public void CustomLateUpdate(float deltaTime) { }
+}
+
+public class RandomFlyingBird : Fish { }
+
+/// <summary>Rises at its speed.</summary>
+public class Smoke : MonoBehaviour, IMonoUpdater
+{
+    public float m_speed = 1f;
+    private void Awake() => MonoUpdaters.s_updaters.Add(this);
+    private void OnDestroy() => MonoUpdaters.s_updaters.Remove(this);
+    public void CustomFixedUpdate(float deltaTime) { }
+    public void CustomUpdate(float deltaTime, float time) => transform.position += Vector3.up * m_speed * deltaTime;
+    public void CustomLateUpdate(float deltaTime) { }
+}
+
+public class Ship : MonoBehaviour { }
+public class Vagon : MonoBehaviour { }
+
+public static class Utils
+{
+    /// <summary>The first transform of that name below the root, searched depth first.</summary>
+    public static Transform FindChild(Transform root, string name)
+    {
+        foreach (Transform child in root)
+        {
+            if (child.name == name) return child;
+            var found = FindChild(child, name);
+            if (found) return found;
+        }
+        return null;
+    }
+
+    public static float DistanceXZ(Vector3 a, Vector3 b) => new Vector2(a.x - b.x, a.z - b.z).magnitude;
+
+    /// <summary>The camera of this client; the host has none unless it makes one.</summary>
+    public static Camera GetMainCamera() => GameCamera.instance ? GameCamera.instance.GetComponent<Camera>() : null;
+}
+
+/// <summary>Replaces each $token that has a translation.</summary>
+public class Localization
+{
+    public static Localization instance = new Localization();
+    public readonly Dictionary<string, string> m_translations = new Dictionary<string, string>();
+
+    public string Localize(string text)
+    {
+        foreach (var pair in m_translations) text = text.Replace("$" + pair.Key, pair.Value);
+        return text;
+    }
+}
+
+public class Game : MonoBehaviour
+{
+    public static Game instance;
+    public GameObject m_playerPrefab;
+    private void Awake() => instance = this;
+}
+
+public class FejdStartup : MonoBehaviour
+{
+    public static FejdStartup instance;
+    public GameObject m_playerPrefab;
+    private void Awake() => instance = this;
 }
 
 public class EffectList
@@ -201,7 +332,13 @@ public class EffectList
         public bool m_attach;
     }
 
-    public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1)
+    public bool HasEffects()
+    {
+        foreach (var effect in m_effectPrefabs) if (effect.m_enabled && effect.m_prefab) return true;
+        return false;
+    }
+
+    public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1, ZDOID parentId = default)
     {
         var made = new List<GameObject>();
         foreach (var effect in m_effectPrefabs)
@@ -209,6 +346,7 @@ public class EffectList
             if (!effect.m_enabled || !effect.m_prefab) continue;
             var instance = UnityEngine.Object.Instantiate(effect.m_prefab, basePos, baseRot);
             if (effect.m_attach && baseParent) instance.transform.SetParent(baseParent, true);
+            instance.transform.localScale *= scale;
             made.Add(instance);
         }
         return made.ToArray();
@@ -403,6 +541,8 @@ public class EnvMan : MonoBehaviour
     private bool m_skipTime;
     private double m_skipToTime;
     private double m_timeSkipSpeed = 1.0;
+    public string m_forceEnv = "";
+    public string m_currentEnv = "Clear";
 
     private void Awake() => instance = this;
 
@@ -414,6 +554,8 @@ public class EnvMan : MonoBehaviour
     }
 
     public bool IsTimeSkipping() => m_skipTime;
+    public void SetForceEnvironment(string env) => m_forceEnv = env;
+    public string GetCurrentEnvironment() => m_forceEnv != "" ? m_forceEnv : m_currentEnv;
 
     private void Update()
     {
