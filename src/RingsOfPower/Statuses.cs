@@ -63,6 +63,8 @@ namespace RingsOfPower
 			SlowTime.Register();
 			Protection.Register();
 			Cooldowns.Register();
+			Flight.Register();
+			Levitation.Register();
 		}
 
 		// A status effect, registered with Jotunn; a headless server gives it no icon.

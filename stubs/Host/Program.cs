@@ -1,0 +1,181 @@
+// The start: a host example, no game. It does the loader's and the game's part for the mod: it
+// makes a small world with a local Player, loads the plug-in as BepInEx does, fires what the game
+// and Jotunn fire, then runs frames and reads a script from stdin (see README).
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using BepInEx;
+using UnityEngine;
+
+public static class Host
+{
+    private const float Frame = 1f / 50f;
+    private static Transform s_prefabs;
+    private static Terminal s_terminal;
+
+    public static int Main(string[] args)
+    {
+        Run(Console.In, Console.Out);
+        return 0;
+    }
+
+    /// <summary>Starts the world and the plug-in, then runs each line of the script.</summary>
+    public static void Run(TextReader script, TextWriter output)
+    {
+        Console.SetOut(output);
+        Directory.CreateDirectory(Paths.ConfigPath);
+        s_prefabs = new GameObject("Prefabs").transform;
+        s_prefabs.gameObject.SetActive(false);
+
+        // The loader: each BaseUnityPlugin of the mod's assembly becomes a component and wakes.
+        var mod = Assembly.Load("RingsOfPower");
+        var loader = new GameObject("BepInEx_Manager");
+        foreach (var type in mod.GetTypes().Where(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && t.GetCustomAttribute<BepInPlugin>() != null))
+            loader.AddComponent(type);
+
+        // The game: its managers, its prefabs, then the world and the local player.
+        WorldGenerator.instance = new WorldGenerator(1);
+        ZRoutedRpc.instance = new ZRoutedRpc();
+        var main = new GameObject("_GameMain");
+        main.SetActive(false);
+        foreach (var type in new[] { typeof(ZNet), typeof(EnvMan), typeof(Minimap), typeof(MessageHud), typeof(Hud), typeof(GameCamera), typeof(MonoUpdaters), typeof(Game) })
+            main.AddComponent(type);
+        var scene = main.AddComponent<ZNetScene>();
+        var staff = Item("StaffFireball");
+        staff.GetComponent<ItemDrop>().m_itemData.m_shared.m_attack.m_attackProjectile = Fireball();
+        scene.m_prefabs.AddRange(new[] { Item("HelmetRootCrown"), staff, staff.GetComponent<ItemDrop>().m_itemData.m_shared.m_attack.m_attackProjectile, Creature("Player") });
+        foreach (var name in new[] { "gd_king", "Abomination", "SeekerBrute", "StoneGolem", "GoblinBrute", "FallenValkyrie", "TrollFrost", "Wraith", "Hatchling", "Gjall", "Eikthyr", "Deathsquito", "Greydwarf" })
+            scene.m_prefabs.Add(Creature(name));
+        main.GetComponent<Game>().m_playerPrefab = scene.m_prefabs.Last(p => p.name == "Player");
+        main.AddComponent<ObjectDB>().m_items.AddRange(scene.m_prefabs.Where(p => p.GetComponent<ItemDrop>()));
+        main.SetActive(true);
+        main.AddComponent<ZoneSystem>();
+        s_terminal = main.AddComponent<Terminal>();
+        Terminal.InitTerminal();
+        Jotunn.Managers.GUIManager.CustomGUIFront = new GameObject("CustomGUIFront");
+        Player.m_localPlayer = UnityEngine.Object.Instantiate(main.GetComponent<Game>().m_playerPrefab, Vector3.zero, Quaternion.identity).GetComponent<Player>();
+        Engine.Frame(Frame);
+        Flush();
+
+        string line;
+        while ((line = script.ReadLine()) != null)
+        {
+            line = line.Trim();
+            if (line.Length == 0 || line.StartsWith("#")) continue;
+            Console.WriteLine("> " + line);
+            Step(line);
+            Flush();
+        }
+    }
+
+    private static void Step(string line)
+    {
+        var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        var player = Player.m_localPlayer;
+        switch (words[0])
+        {
+            case "press":
+                var key = Key(words[1]);
+                ZInput.s_keys.Add(key);
+                ZInput.s_pressed.Add(key);
+                Engine.Frame(Frame);
+                ZInput.s_pressed.Remove(key);
+                ZInput.s_keys.Remove(key);
+                break;
+            case "hold": ZInput.s_keys.Add(Key(words[1])); break;
+            case "release": ZInput.s_keys.Remove(Key(words[1])); break;
+            case "button": ZInput.s_buttons.Add(words[1]); Engine.Frame(Frame); ZInput.s_buttons.Remove(words[1]); break;
+            case "equip":
+                var item = player.GetInventory().GetAllItems().Find(i => i.m_dropPrefab && i.m_dropPrefab.name == words[1]);
+                if (item != null) player.EquipItem(item);
+                else Console.WriteLine("no " + words[1] + " in the inventory");
+                break;
+            case "spawn":
+                var prefab = ZNetScene.instance.GetPrefab(words[1]);
+                if (prefab) UnityEngine.Object.Instantiate(prefab, new Vector3(float.Parse(words[2]), 0f, float.Parse(words[3])), Quaternion.identity);
+                else Console.WriteLine("no prefab " + words[1]);
+                break;
+            case "move": player.SetMoveDir(new Vector3(float.Parse(words[1]), 0f, float.Parse(words[2]))); break;
+            case "wait":
+                for (float t = 0f; t < float.Parse(words[1]); t += Frame) Engine.Frame(Frame);
+                break;
+            case "look": Look(player); break;
+            default: s_terminal.TryRunCommand(line); break;
+        }
+    }
+
+    private static KeyCode Key(string name) => (KeyCode)Enum.Parse(typeof(KeyCode), name, true);
+
+    private static void Look(Player player)
+    {
+        Console.WriteLine($"time {ZNet.instance.GetTimeSeconds():0.0} day {EnvMan.IsDay()} weather {EnvMan.instance.GetCurrentEnvironment()}");
+        foreach (var c in Character.GetAllCharacters().Where(c => Vector3.Distance(c.transform.position, player.transform.position) < 60f))
+        {
+            var body = c.GetComponent<Rigidbody>();
+            var effects = string.Join(",", c.GetSEMan().GetStatusEffects().Select(e => e.name));
+            Console.WriteLine($"{c.name} at {c.transform.position} velocity {(body ? body.linearVelocity : Vector3.zero)} health {c.GetHealth():0.#} effects [{effects}]");
+        }
+    }
+
+    /// <summary>Prints what the terminal and the centre of the screen have shown since the last line.</summary>
+    private static void Flush()
+    {
+        foreach (var text in s_terminal.m_lines) Console.WriteLine(text);
+        s_terminal.m_lines.Clear();
+        foreach (var text in MessageHud.instance.m_shown) Console.WriteLine("[message] " + text);
+        MessageHud.instance.m_shown.Clear();
+    }
+
+    private static GameObject Prefab(string name)
+    {
+        var prefab = new GameObject(name);
+        prefab.transform.SetParent(s_prefabs, false);
+        prefab.AddComponent<ZNetView>();
+        return prefab;
+    }
+
+    private static GameObject Item(string name)
+    {
+        var prefab = Prefab(name);
+        var drop = prefab.AddComponent<ItemDrop>();
+        drop.m_itemData.m_shared.m_name = name;
+        drop.m_itemData.m_shared.m_itemType = name == "StaffFireball" ? ItemDrop.ItemData.ItemType.TwoHandedWeapon : ItemDrop.ItemData.ItemType.Helmet;
+        var attach = new GameObject("attach");
+        attach.transform.SetParent(prefab.transform, false);
+        attach.AddComponent<MeshFilter>();
+        attach.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
+        return prefab;
+    }
+
+    private static GameObject Fireball()
+    {
+        var prefab = Prefab("staff_fireball_projectile");
+        prefab.AddComponent<Projectile>().m_gravity = 2f;
+        return prefab;
+    }
+
+    /// <summary>A creature, or the player: a body, a collider, and a visual with bones.</summary>
+    private static GameObject Creature(string name)
+    {
+        var prefab = Prefab(name);
+        prefab.AddComponent<Rigidbody>();
+        prefab.AddComponent<CapsuleCollider>();
+        if (name == "Player") prefab.AddComponent<Player>();
+        else
+        {
+            prefab.AddComponent<Humanoid>().m_name = name;
+            prefab.AddComponent<MonsterAI>();
+            prefab.AddComponent<CharacterDrop>();
+        }
+        prefab.AddComponent<VisEquipment>();
+        prefab.AddComponent<ZSyncAnimation>();
+        var visual = new GameObject("Visual");
+        visual.transform.SetParent(prefab.transform, false);
+        var armature = new GameObject("Armature");
+        armature.transform.SetParent(visual.transform, false);
+        new GameObject("RightHand").transform.SetParent(armature.transform, false);
+        new GameObject("LeftHandRing1").transform.SetParent(armature.transform, false);
+        return prefab;
+    }
+}
