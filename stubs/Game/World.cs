@@ -51,6 +51,16 @@ public class MonoUpdaters : MonoBehaviour
     private void Update() => MonoUpdatersExtra.CustomUpdate(m_container, s_updaters, Time.deltaTime, Time.time);
 }
 
+/// <summary>An updater that MonoUpdaters runs while it exists; each overrides the steps it takes.</summary>
+public abstract class MonoUpdater : MonoBehaviour, IMonoUpdater
+{
+    protected virtual void Awake() => MonoUpdaters.s_updaters.Add(this);
+    protected virtual void OnDestroy() => MonoUpdaters.s_updaters.Remove(this);
+    public virtual void CustomFixedUpdate(float deltaTime) { }
+    public virtual void CustomUpdate(float deltaTime, float time) { }
+    public virtual void CustomLateUpdate(float deltaTime) { }
+}
+
 /// <summary>Runs the updaters in the lists the game keeps.</summary>
 public static class MonoUpdatersExtra
 {
@@ -219,17 +229,14 @@ public class Projectile : MonoBehaviour
 }
 
 /// <summary>An area that hurts the characters inside it once a second while it lasts.</summary>
-public class Aoe : MonoBehaviour, IMonoUpdater
+public class Aoe : MonoUpdater
 {
     public float m_radius = 4f;
     public float m_ttl = 4f;
     public HitData.DamageTypes m_damage;
     private float m_hitTimer;
 
-    private void Awake() => MonoUpdaters.s_updaters.Add(this);
-    private void OnDestroy() => MonoUpdaters.s_updaters.Remove(this);
-
-    public void CustomFixedUpdate(float deltaTime)
+    public override void CustomFixedUpdate(float deltaTime)
     {
         m_ttl -= deltaTime;
         m_hitTimer -= deltaTime;
@@ -242,33 +249,22 @@ public class Aoe : MonoBehaviour, IMonoUpdater
         }
         if (m_ttl <= 0f) ZNetScene.instance.Destroy(gameObject);
     }
-
-    public void CustomUpdate(float deltaTime, float time) { }
-    public void CustomLateUpdate(float deltaTime) { }
 }
 
 /// <summary>Swims or flies ahead at its speed.</summary>
-public class Fish : MonoBehaviour, IMonoUpdater
+public class Fish : MonoUpdater
 {
     public float m_speed = 1f;
-    private void Awake() => MonoUpdaters.s_updaters.Add(this);
-    private void OnDestroy() => MonoUpdaters.s_updaters.Remove(this);
-    public void CustomFixedUpdate(float deltaTime) => transform.position += transform.forward * m_speed * deltaTime;
-    public void CustomUpdate(float deltaTime, float time) { }
-    public void CustomLateUpdate(float deltaTime) { }
+    public override void CustomFixedUpdate(float deltaTime) => transform.position += transform.forward * m_speed * deltaTime;
 }
 
 public class RandomFlyingBird : Fish { }
 
 /// <summary>Rises at its speed.</summary>
-public class Smoke : MonoBehaviour, IMonoUpdater
+public class Smoke : MonoUpdater
 {
     public float m_speed = 1f;
-    private void Awake() => MonoUpdaters.s_updaters.Add(this);
-    private void OnDestroy() => MonoUpdaters.s_updaters.Remove(this);
-    public void CustomFixedUpdate(float deltaTime) { }
-    public void CustomUpdate(float deltaTime, float time) => transform.position += Vector3.up * m_speed * deltaTime;
-    public void CustomLateUpdate(float deltaTime) { }
+    public override void CustomUpdate(float deltaTime, float time) => transform.position += Vector3.up * m_speed * deltaTime;
 }
 
 public class Ship : MonoBehaviour { }

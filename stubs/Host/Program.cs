@@ -43,8 +43,9 @@ public static class Host
             main.AddComponent(type);
         var scene = main.AddComponent<ZNetScene>();
         var staff = Item("StaffFireball");
-        staff.GetComponent<ItemDrop>().m_itemData.m_shared.m_attack.m_attackProjectile = Fireball();
-        scene.m_prefabs.AddRange(new[] { Item("HelmetRootCrown"), staff, staff.GetComponent<ItemDrop>().m_itemData.m_shared.m_attack.m_attackProjectile, Creature("Player") });
+        var fireball = Fireball();
+        staff.GetComponent<ItemDrop>().m_itemData.m_shared.m_attack.m_attackProjectile = fireball;
+        scene.m_prefabs.AddRange(new[] { Item("HelmetRootCrown"), staff, fireball, Creature("Player") });
         foreach (var name in new[] { "gd_king", "Abomination", "SeekerBrute", "StoneGolem", "GoblinBrute", "FallenValkyrie", "TrollFrost", "Wraith", "Hatchling", "Gjall", "Eikthyr", "Deathsquito", "Greydwarf" })
             scene.m_prefabs.Add(Creature(name));
         main.GetComponent<Game>().m_playerPrefab = scene.m_prefabs.Last(p => p.name == "Player");
