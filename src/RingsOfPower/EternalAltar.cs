@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 using Jotunn.Managers;
 using UnityEngine;
@@ -6,7 +7,7 @@ using UnityEngine;
 namespace RingsOfPower
 {
     /// <summary>
-    /// The forge. A player carrying all seven rings uses the altar, the seven are taken, and the Eternal
+    /// The forge. A player carrying all the other rings uses the altar, they are taken, and the Eternal
     /// Ring is given in their place.
     /// </summary>
     internal sealed class EternalAltar : MonoBehaviour, Hoverable, Interactable
@@ -15,15 +16,17 @@ namespace RingsOfPower
 
         public string GetHoverName() => Title;
 
+        // The rings the altar takes: every entry of Rings.All but the Eternal Ring.
+        static int Needed => Rings.All.Count(def => def.Id != RingId.Eternal);
+
         public float GetHoverOffset() => 1.0f;
 
         public string GetHoverText()
         {
             var player = Player.m_localPlayer;
-            // With no local player, the hover text reports 0 of 7.
-            int missing = player != null ? Missing(player, out _).Count : 7;
-            // The 7 here must match the number of non-Eternal entries in Rings.All.
-            string text = $"{Title}\n[<color=yellow><b>$KEY_Use</b></color>] Forge the Eternal Ring\n{7 - missing} of 7 rings";
+            // With no local player, the hover text reports none of them.
+            int missing = player != null ? Missing(player, out _).Count : Needed;
+            string text = $"{Title}\n[<color=yellow><b>$KEY_Use</b></color>] Forge the Eternal Ring\n{Needed - missing} of {Needed} rings";
             return Localization.instance == null ? text : Localization.instance.Localize(text);
         }
 
@@ -44,7 +47,7 @@ namespace RingsOfPower
             {
                 var def = Rings.Of(item);
                 // Only the first stack of each ring is recorded, and the Eternal Ring never counts
-                // toward the seven. Duplicates are neither needed nor consumed.
+                // toward the others. Duplicates are neither needed nor consumed.
                 if (def != null && def.Id != RingId.Eternal && !found.ContainsKey(def.Id)) found[def.Id] = item;
             }
 
@@ -61,11 +64,11 @@ namespace RingsOfPower
             {
                 var names = new StringBuilder();
                 foreach (var def in missing) { if (names.Length > 0) names.Append(", "); names.Append(def.Name); }
-                Controls.Say(player, "The altar needs all seven rings. Missing: " + names);
+                Controls.Say(player, $"The altar needs all {Needed} rings. Missing: " + names);
                 return;
             }
 
-            // Checked before anything is removed, so a missing item leaves the seven rings in the
+            // Checked before anything is removed, so a missing item leaves the rings in the
             // inventory.
             var ring = RingItems.Prefab(RingId.Eternal);
             if (ring == null)
@@ -90,7 +93,7 @@ namespace RingsOfPower
             Effects.Play("fx_GP_Activation,sfx_thunder", at, Quaternion.identity, null);
             Effects.Shake(at, 3f);
             Bolt.Spawn(at + Vector3.up * 60f, at, 1.2f, 0.6f, new Color(1f, 0.8f, 0.45f), 4f, 10f, 40f);
-            Controls.Say(player, "The seven are one: you have forged the Eternal Ring");
+            Controls.Say(player, $"The {Needed} are one: you have forged the Eternal Ring");
             RingsPlugin.Log.LogInfo($"{player.GetPlayerName()} forged the Eternal Ring at {at}.");
         }
 

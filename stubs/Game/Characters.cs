@@ -3,6 +3,7 @@
 // its calls.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -254,10 +255,21 @@ public class Player : Humanoid
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update()
     {
-        if (this != m_localPlayer || !TakeInput()) return;
+        if (this != m_localPlayer) return;
+        // Auto-pickup: items lying within 2 m go into the inventory.
+        foreach (var drop in FindObjectsByType<ItemDrop>(FindObjectsSortMode.None))
+            if (drop.m_itemData.m_dropPrefab && Vector3.Distance(drop.transform.position, transform.position) < 2f &&
+                GetInventory().AddItem(drop.m_itemData.m_dropPrefab, drop.m_itemData.m_stack)) Destroy(drop.gameObject);
+        if (!TakeInput()) return;
         if (ZInput.GetButton("Attack")) StartAttack(null, false);
         if (ZInput.GetButton("SecondaryAttack")) StartAttack(null, true);
+        if (ZInput.GetButton("Use")) (Near<Interactable>(3f) as Interactable)?.Interact(this, false, false);
     }
+
+    /// <summary>The nearest component of type T within reach, as the player's hover finds it.</summary>
+    public MonoBehaviour Near<T>(float reach) => FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None)
+        .Where(c => c is T && Vector3.Distance(c.transform.position, transform.position) <= reach)
+        .OrderBy(c => Vector3.Distance(c.transform.position, transform.position)).FirstOrDefault();
 
     private bool TakeInput() => !Jotunn.Managers.GUIManager.InputBlocked;
 

@@ -198,7 +198,16 @@ public class Terminal : MonoBehaviour
     private void Awake() => InitTerminal();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static void InitTerminal() { }
+    public static void InitTerminal()
+    {
+        new ConsoleCommand("devcommands", "toggles cheats", args =>
+        {
+            m_cheat = !m_cheat;
+            args.Context.AddString("Dev commands: " + m_cheat);
+        });
+        new ConsoleCommand("goto", "goto x z", args =>
+            Player.m_localPlayer.transform.position = new Vector3(float.Parse(args.Args[1]), 0f, float.Parse(args.Args[2])));
+    }
 
     public void AddString(string text) => m_lines.Add(text);
 

@@ -439,7 +439,7 @@ public struct Vector2s : IEquatable<Vector2s>
 public class ZoneSystem : MonoBehaviour
 {
     public static ZoneSystem instance;
-    public float m_waterLevel = 30f;
+    public float m_waterLevel = -10f; // the sea lies below the flat ground
     public List<ZoneLocation> m_locations = new List<ZoneLocation>();
     public Dictionary<Vector2s, LocationInstance> m_locationInstances = new Dictionary<Vector2s, LocationInstance>();
     public bool LocationsGenerated { get; private set; }

@@ -45,7 +45,7 @@ public static class Host
         var staff = Item("StaffFireball");
         var fireball = Fireball();
         staff.GetComponent<ItemDrop>().m_itemData.m_shared.m_attack.m_attackProjectile = fireball;
-        scene.m_prefabs.AddRange(new[] { Item("HelmetRootCrown"), staff, fireball, Creature("Player") });
+        scene.m_prefabs.AddRange(new[] { Item("HelmetRootCrown"), Item("Wishbone"), staff, fireball, Creature("Player") });
         foreach (var name in new[] { "gd_king", "Abomination", "SeekerBrute", "StoneGolem", "GoblinBrute", "FallenValkyrie", "TrollFrost", "Wraith", "Hatchling", "Gjall", "Eikthyr", "Deathsquito", "Greydwarf" })
             scene.m_prefabs.Add(Creature(name));
         main.GetComponent<Game>().m_playerPrefab = scene.m_prefabs.Last(p => p.name == "Player");
@@ -117,6 +117,7 @@ public static class Host
             var effects = string.Join(",", c.GetSEMan().GetStatusEffects().Select(e => e.name));
             Console.WriteLine($"{c.name} at {c.transform.position} velocity {(body ? body.linearVelocity : Vector3.zero)} health {c.GetHealth():0.#} effects [{effects}]");
         }
+        if (player.Near<Hoverable>(3f) is Hoverable hover) Console.WriteLine("hover: " + hover.GetHoverText().Replace("\n", " | "));
     }
 
     /// <summary>Prints what the terminal and the centre of the screen have shown since the last line.</summary>
@@ -140,7 +141,8 @@ public static class Host
     {
         var prefab = Prefab(name);
         var drop = prefab.AddComponent<ItemDrop>();
-        drop.m_itemData.m_shared.m_name = name;
+        drop.m_itemData.m_dropPrefab = prefab;
+        drop.m_itemData.m_shared.m_name = name == "Wishbone" ? "$item_wishbone" : name;
         drop.m_itemData.m_shared.m_itemType = name == "StaffFireball" ? ItemDrop.ItemData.ItemType.TwoHandedWeapon : ItemDrop.ItemData.ItemType.Helmet;
         var attach = new GameObject("attach");
         attach.transform.SetParent(prefab.transform, false);

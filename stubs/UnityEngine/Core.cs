@@ -18,7 +18,8 @@ namespace UnityEngine
         static int s_nextId;
         readonly int _id = ++s_nextId;
         internal bool m_destroyed;
-        public string name { get; set; } = "";
+        string _name = "";
+        public virtual string name { get => _name; set => _name = value; }
         public HideFlags hideFlags { get; set; }
         public int GetInstanceID() => _id;
         public override string ToString() => name;
@@ -125,7 +126,6 @@ namespace UnityEngine
         {
             var c = (Component)Activator.CreateInstance(type, true);
             c.m_gameObject = this;
-            c.name = name;
             m_components.Add(c);
             foreach (var req in type.GetCustomAttributes<RequireComponent>(true))
                 if (GetComponent(req.m_Type) == null) AddComponent(req.m_Type);
@@ -263,6 +263,7 @@ namespace UnityEngine
         internal GameObject m_gameObject;
         internal bool m_awake, m_started;
         public GameObject gameObject => m_gameObject;
+        public override string name { get => m_gameObject.name; set => m_gameObject.name = value; }
         public Transform transform => m_gameObject.transform;
         public string tag => m_gameObject.tag;
         public Component GetComponent(Type type) => m_gameObject.GetComponent(type);
