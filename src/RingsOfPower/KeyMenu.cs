@@ -21,7 +21,7 @@ namespace RingsOfPower
     // A change goes through the same config entry the file uses, so it takes
     // effect at once and is written out by BepInEx.
 
-    internal static class KeyMenu
+    internal static partial class KeyMenu
     {
         /// <summary>
         /// Panel width. Label and button x positions are fixed offsets from the panel centre.

@@ -14,7 +14,7 @@ namespace RingsOfPower
 {
     // Every setting, in one place, grouped by where it is shown: the keys a player sets, the
     // tunings the server keeps.
-    internal static class Settings
+    internal static partial class Settings
     {
         // The ring menu.
         public static ConfigEntry<KeyboardShortcut> MenuKey;

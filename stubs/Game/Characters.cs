@@ -380,7 +380,13 @@ public class StatusEffect : ScriptableObject
     public virtual void ModifySpeed(float baseSpeed, ref float speed, Character character, Vector3 dir) { }
     public virtual void ModifyJump(Vector3 baseJump, ref Vector3 jump) { }
     public virtual void ModifyFallDamage(float baseDamage, ref float damage) { }
-    public StatusEffect CreateCopy() => (StatusEffect)Instantiate(this);
+    /// <summary>A copy under the same name, so it is found by the same hash.</summary>
+    public StatusEffect CreateCopy()
+    {
+        var copy = Instantiate(this);
+        copy.name = name;
+        return copy;
+    }
 }
 
 public class SE_Stats : StatusEffect

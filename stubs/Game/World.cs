@@ -171,7 +171,9 @@ public class MonsterAI : BaseAI
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateSleep(float dt)
     {
-        if (m_sleeping && FindEnemy()) m_sleeping = false;
+        // Wakes when a player not in ghost mode comes within hearing.
+        foreach (Character player in Player.GetAllPlayers())
+            if (m_sleeping && !player.InGhostMode() && CanHearTarget(transform, m_hearRange, player)) m_sleeping = false;
     }
 }
 

@@ -46,6 +46,12 @@ public static class Host
         var fireball = Fireball();
         staff.GetComponent<ItemDrop>().m_itemData.m_shared.m_attack.m_attackProjectile = fireball;
         scene.m_prefabs.AddRange(new[] { Item("HelmetRootCrown"), Item("Wishbone"), staff, fireball, Creature("Player") });
+        // The game's effects the mod plays; the potion's glow carries the particle shader.
+        foreach (var name in new[] { "vfx_Potion_health_medium", "vfx_sledge_iron_hit", "sfx_sledge_iron_hit", "fx_DvergerMage_Nova_ring",
+            "fx_GP_Activation", "sfx_thunder", "sfx_staff_lightning_fire", "fx_chainlightning_hit", "sfx_staff_trollstav_meteorite" })
+            scene.m_prefabs.Add(Prefab(name));
+        var glow = scene.m_prefabs.Find(p => p.name == "vfx_Potion_health_medium");
+        glow.AddComponent<ParticleSystem>().GetComponent<ParticleSystemRenderer>().sharedMaterial = new Material(Shader.Find("Particles/Standard Unlit2"));
         foreach (var name in new[] { "gd_king", "Abomination", "SeekerBrute", "StoneGolem", "GoblinBrute", "FallenValkyrie", "TrollFrost", "Wraith", "Hatchling", "Gjall", "Eikthyr", "Deathsquito", "Greydwarf" })
             scene.m_prefabs.Add(Creature(name));
         main.GetComponent<Game>().m_playerPrefab = scene.m_prefabs.Last(p => p.name == "Player");
