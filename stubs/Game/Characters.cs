@@ -23,6 +23,8 @@ public class Character : MonoBehaviour, IMonoUpdater
     protected Vector3 m_moveDir;
     protected bool m_run;
     protected Quaternion m_lookYaw = Quaternion.identity;
+    protected Vector3 m_lookDir = Vector3.forward;
+    protected float m_stamina = 100f;
     protected GameObject m_visual;
     protected LODGroup m_lodGroup;
     protected float m_lastGroundTouch;
@@ -139,7 +141,12 @@ public class Character : MonoBehaviour, IMonoUpdater
     public float GetMass() => m_body ? m_body.mass : 50f;
     public Vector3 GetCenterPoint() => transform.position + Vector3.up;
     public Vector3 GetEyePoint() => transform.position + Vector3.up * 1.7f;
-    public Vector3 GetLookDir() => m_lookYaw * Vector3.forward;
+    public Vector3 GetLookDir() => m_lookDir;
+    public void SetLookDir(Vector3 dir)
+    {
+        m_lookDir = dir.normalized;
+        if (dir.x != 0f || dir.z != 0f) m_lookYaw = Quaternion.LookRotation(new Vector3(dir.x, 0f, dir.z));
+    }
     public SEMan GetSEMan() => m_seman;
     public BaseAI GetBaseAI() => GetComponent<BaseAI>();
     public CapsuleCollider GetCollider() => GetComponent<CapsuleCollider>();
@@ -160,8 +167,18 @@ public class Character : MonoBehaviour, IMonoUpdater
     public virtual bool IsBlocking() => false;
     public virtual bool InDodge() => false;
     public virtual bool InAttack() => false;
-    public virtual bool HaveStamina(float amount = 0f) => true;
-    public virtual void UseStamina(float amount) { }
+    public virtual bool HaveStamina(float amount = 0f) => m_stamina >= amount;
+    public virtual void UseStamina(float amount) => m_stamina = Mathf.Max(0f, m_stamina - amount);
+    public float GetStamina() => m_stamina;
+
+    /// <summary>Leaps from the ground, as far as the status effects let it.</summary>
+    public void Jump()
+    {
+        if (!IsOnGround() || !m_body) return;
+        var jump = Vector3.up * m_jumpForce;
+        m_seman.ModifyJump(jump, ref jump);
+        m_body.linearVelocity += jump;
+    }
     public virtual void AddNoise(float range) { }
     public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) { }
 }
@@ -174,6 +191,19 @@ public class Humanoid : Character
     protected Attack m_currentAttack;
     protected bool m_currentAttackIsSecondary;
     protected bool m_handItemsHidden;
+    protected float m_attackTime;
+
+    public override bool InAttack() => m_currentAttack != null;
+
+    /// <summary>Advances the attack by animation time: it strikes at half a second and ends at one.</summary>
+    public void UpdateAttack(float animationTime)
+    {
+        if (m_currentAttack == null) return;
+        float before = m_attackTime;
+        m_attackTime += animationTime;
+        if (before < 0.5f && m_attackTime >= 0.5f) m_currentAttack.OnAttackTrigger();
+        if (m_attackTime >= 1f) m_currentAttack = null;
+    }
 
     public Inventory GetInventory() => m_inventory;
 
@@ -221,10 +251,11 @@ public class Humanoid : Character
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool StartAttack(Character target, bool secondaryAttack)
     {
-        if (m_rightItem == null || IsDead()) return false;
+        if (m_rightItem == null || IsDead() || InAttack()) return false;
         m_currentAttackIsSecondary = secondaryAttack;
         m_currentAttack = (secondaryAttack ? m_rightItem.m_shared.m_secondaryAttack : m_rightItem.m_shared.m_attack).Clone();
         m_currentAttack.Start(this, m_rightItem);
+        m_attackTime = 0f;
         return true;
     }
 }
@@ -263,6 +294,7 @@ public class Player : Humanoid
         if (!TakeInput()) return;
         if (ZInput.GetButton("Attack")) StartAttack(null, false);
         if (ZInput.GetButton("SecondaryAttack")) StartAttack(null, true);
+        if (ZInput.GetButton("Jump")) Jump();
         if (ZInput.GetButton("Use")) (Near<Interactable>(3f) as Interactable)?.Interact(this, false, false);
     }
 
@@ -528,7 +560,6 @@ public class Attack
     {
         m_character = character;
         m_weapon = weapon;
-        OnAttackTrigger();
     }
 
     /// <summary>Fires the attack's projectile from the attacker's eyes, along its look.</summary>
@@ -561,21 +592,21 @@ public class CharacterDrop : MonoBehaviour
     }
 }
 
-public class CharacterAnimEvent : MonoBehaviour, IMonoUpdater
+/// <summary>Plays the character's animation: its attack runs by the animator's speed.</summary>
+public class CharacterAnimEvent : MonoUpdater
 {
     private Character m_character;
     private Animator m_animator;
 
-    private void Awake()
+    protected override void Awake()
     {
+        base.Awake();
         m_character = GetComponentInParent<Character>();
         m_animator = GetComponent<Animator>();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void CustomFixedUpdate(float deltaTime) { }
-    public void CustomUpdate(float deltaTime, float time) { }
-    public void CustomLateUpdate(float deltaTime) { }
+    public override void CustomFixedUpdate(float deltaTime) => (m_character as Humanoid)?.UpdateAttack(deltaTime * m_animator.speed);
 }
 
 public class SE_Shield : StatusEffect

@@ -103,6 +103,10 @@ public static class Host
                 if (prefab) UnityEngine.Object.Instantiate(prefab, new Vector3(float.Parse(words[2]), 0f, float.Parse(words[3])), Quaternion.identity);
                 else Console.WriteLine("no prefab " + words[1]);
                 break;
+            case "aim":
+                float down = float.Parse(words[1]) * Mathf.Deg2Rad, yaw = float.Parse(words[2]) * Mathf.Deg2Rad;
+                player.SetLookDir(new Vector3(Mathf.Cos(down) * Mathf.Sin(yaw), -Mathf.Sin(down), Mathf.Cos(down) * Mathf.Cos(yaw)));
+                break;
             case "move": player.SetMoveDir(new Vector3(float.Parse(words[1]), 0f, float.Parse(words[2]))); break;
             case "wait":
                 for (float t = 0f; t < float.Parse(words[1]); t += Frame) Engine.Frame(Frame);
@@ -121,8 +125,10 @@ public static class Host
         {
             var body = c.GetComponent<Rigidbody>();
             var effects = string.Join(",", c.GetSEMan().GetStatusEffects().Select(e => e.name));
-            Console.WriteLine($"{c.name} at {c.transform.position} velocity {(body ? body.linearVelocity : Vector3.zero)} health {c.GetHealth():0.#} effects [{effects}]");
+            Console.WriteLine($"{c.name} at {c.transform.position} velocity {(body ? body.linearVelocity : Vector3.zero)} health {c.GetHealth():0.#} stamina {c.GetStamina():0.#} effects [{effects}]");
         }
+        foreach (var shot in UnityEngine.Object.FindObjectsByType<Projectile>(FindObjectsSortMode.None))
+            Console.WriteLine($"{shot.name} at {shot.transform.position} velocity {shot.GetVelocity()}");
         if (player.Near<Hoverable>(3f) is Hoverable hover) Console.WriteLine("hover: " + hover.GetHoverText().Replace("\n", " | "));
     }
 
@@ -168,6 +174,7 @@ public static class Host
     private static GameObject Creature(string name)
     {
         var prefab = Prefab(name);
+        prefab.layer = LayerMask.NameToLayer("character");
         prefab.AddComponent<Rigidbody>();
         prefab.AddComponent<CapsuleCollider>();
         if (name == "Player") prefab.AddComponent<Player>();
@@ -181,6 +188,8 @@ public static class Host
         prefab.AddComponent<ZSyncAnimation>();
         var visual = new GameObject("Visual");
         visual.transform.SetParent(prefab.transform, false);
+        visual.AddComponent<Animator>();
+        visual.AddComponent<CharacterAnimEvent>();
         var armature = new GameObject("Armature");
         armature.transform.SetParent(visual.transform, false);
         new GameObject("RightHand").transform.SetParent(armature.transform, false);

@@ -217,7 +217,9 @@ namespace UnityEngine
             return copy;
         }
 
-        static GameObject CopyNodes(GameObject g, Dictionary<Object, Object> map)
+        static GameObject CopyNodes(GameObject g, Dictionary<Object, Object> map) => CopyNodes(g, map, new Dictionary<object, object>());
+
+        static GameObject CopyNodes(GameObject g, Dictionary<Object, Object> map, Dictionary<object, object> data)
         {
             var copy = (GameObject)g.CloneShallow();
             typeof(GameObject).GetField("m_components", BindingFlags.NonPublic | BindingFlags.Instance)
@@ -226,6 +228,7 @@ namespace UnityEngine
             foreach (var c in g.m_components)
             {
                 var cc = (Component)c.CloneShallow();
+                if (!(cc is Transform)) CopyData(cc, c.GetType(), data);
                 cc.m_gameObject = copy;
                 cc.m_awake = false;
                 cc.m_started = false;
@@ -238,10 +241,48 @@ namespace UnityEngine
             Engine.Register(copy);
             foreach (var child in g.transform.m_children)
             {
-                var cg = CopyNodes(child.gameObject, map);
+                var cg = CopyNodes(child.gameObject, map, data);
                 cg.transform.m_parent = t;
                 t.m_children.Add(cg.transform);
             }
+            return copy;
+        }
+
+        /// <summary>
+        /// The engine copies a component's data: plain objects, arrays and collections are copied, once
+        /// each per clone; engine objects stay shared here and are remapped within the tree later.
+        /// </summary>
+        static void CopyData(object target, Type type, Dictionary<object, object> seen)
+        {
+            for (; type != null && type != typeof(Component) && type != typeof(object); type = type.BaseType)
+                foreach (var f in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    f.SetValue(target, Copy(f.GetValue(target), seen));
+        }
+
+        static object Copy(object value, Dictionary<object, object> seen)
+        {
+            if (value == null || value is Object || value is string || value is Delegate || value.GetType().IsValueType) return value;
+            if (seen.TryGetValue(value, out var done)) return done;
+            var type = value.GetType();
+            if (value is Array array)
+            {
+                var items = (Array)array.Clone();
+                seen[value] = items;
+                for (int i = 0; i < items.Length; i++) items.SetValue(Copy(items.GetValue(i), seen), i);
+                return items;
+            }
+            if (type.Namespace != null && type.Namespace.StartsWith("System"))
+            {
+                if (!type.IsGenericType || !(value is IEnumerable)) return value;
+                var collection = Activator.CreateInstance(type, value);
+                seen[value] = collection;
+                if (collection is IList list)
+                    for (int i = 0; i < list.Count; i++) list[i] = Copy(list[i], seen);
+                return collection;
+            }
+            var copy = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(value, null);
+            seen[value] = copy;
+            CopyData(copy, type, seen);
             return copy;
         }
 

@@ -23,7 +23,9 @@ namespace UnityEngine
     {
         public bool enabled = true;
         public bool isTrigger;
-        public PhysicsMaterial material;
+        PhysicsMaterial _material;
+        /// <summary>Made on first ask, as the engine gives each collider its own.</summary>
+        public PhysicsMaterial material { get => _material ??= new PhysicsMaterial(); set => _material = value; }
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
         /// <summary>World box around the shape.</summary>
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
