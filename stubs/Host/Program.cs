@@ -48,14 +48,17 @@ public static class Host
         scene.m_prefabs.AddRange(new[] { Item("HelmetRootCrown"), Item("Wishbone"), staff, fireball, Creature("Player") });
         // The game's effects the mod plays; the potion's glow carries the particle shader.
         foreach (var name in new[] { "vfx_Potion_health_medium", "vfx_sledge_iron_hit", "sfx_sledge_iron_hit", "fx_DvergerMage_Nova_ring",
-            "fx_GP_Activation", "sfx_thunder", "sfx_staff_lightning_fire", "fx_chainlightning_hit", "sfx_staff_trollstav_meteorite" })
+            "fx_GP_Activation", "sfx_thunder", "sfx_staff_lightning_fire", "fx_chainlightning_hit", "sfx_staff_trollstav_meteorite", "vfx_StaffShield", "vfx_Frosted" })
             scene.m_prefabs.Add(Prefab(name));
         var glow = scene.m_prefabs.Find(p => p.name == "vfx_Potion_health_medium");
         glow.AddComponent<ParticleSystem>().GetComponent<ParticleSystemRenderer>().sharedMaterial = new Material(Shader.Find("Particles/Standard Unlit2"));
         foreach (var name in new[] { "gd_king", "Abomination", "SeekerBrute", "StoneGolem", "GoblinBrute", "FallenValkyrie", "TrollFrost", "Wraith", "Hatchling", "Gjall", "Eikthyr", "Deathsquito", "Greydwarf" })
             scene.m_prefabs.Add(Creature(name));
         main.GetComponent<Game>().m_playerPrefab = scene.m_prefabs.Last(p => p.name == "Player");
-        main.AddComponent<ObjectDB>().m_items.AddRange(scene.m_prefabs.Where(p => p.GetComponent<ItemDrop>()));
+        var db = main.AddComponent<ObjectDB>();
+        db.m_items.AddRange(scene.m_prefabs.Where(p => p.GetComponent<ItemDrop>()));
+        db.m_StatusEffects.Add(Status<SE_Shield>("Staff_shield", scene.m_prefabs.Find(p => p.name == "vfx_StaffShield")));
+        db.m_StatusEffects.Add(Status<StatusEffect>("Frost", scene.m_prefabs.Find(p => p.name == "vfx_Frosted")));
         main.SetActive(true);
         main.AddComponent<ZoneSystem>();
         s_terminal = main.AddComponent<Terminal>();
@@ -112,6 +115,12 @@ public static class Host
                 for (float t = 0f; t < float.Parse(words[1]); t += Frame) Engine.Frame(Frame);
                 break;
             case "look": Look(player); break;
+            case "click":
+                var label = line.Substring(6);
+                var button = Labels().FirstOrDefault(t => t.text == label)?.GetComponentInParent<UnityEngine.UI.Button>();
+                if (button) button.onClick.Invoke();
+                else Console.WriteLine("no button " + label);
+                break;
             default: s_terminal.TryRunCommand(line); break;
         }
     }
@@ -129,8 +138,13 @@ public static class Host
         }
         foreach (var shot in UnityEngine.Object.FindObjectsByType<Projectile>(FindObjectsSortMode.None))
             Console.WriteLine($"{shot.name} at {shot.transform.position} velocity {shot.GetVelocity()}");
+        foreach (var text in Labels()) Console.WriteLine("gui: " + text.text);
         if (player.Near<Hoverable>(3f) is Hoverable hover) Console.WriteLine("hover: " + hover.GetHoverText().Replace("\n", " | "));
     }
+
+    /// <summary>The labels shown on the GUI, in the order they were made.</summary>
+    private static UnityEngine.UI.Text[] Labels() =>
+        Jotunn.Managers.GUIManager.CustomGUIFront.GetComponentsInChildren<UnityEngine.UI.Text>().Where(t => t.gameObject.activeInHierarchy).ToArray();
 
     /// <summary>Prints what the terminal and the centre of the screen have shown since the last line.</summary>
     private static void Flush()
@@ -163,6 +177,15 @@ public static class Host
         return prefab;
     }
 
+    /// <summary>One of the game's status effects, which starts the given effect.</summary>
+    private static T Status<T>(string name, GameObject effect) where T : StatusEffect
+    {
+        var status = ScriptableObject.CreateInstance<T>();
+        status.name = name;
+        status.m_startEffects.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = effect, m_attach = true } };
+        return status;
+    }
+
     private static GameObject Fireball()
     {
         var prefab = Prefab("staff_fireball_projectile");
@@ -180,7 +203,10 @@ public static class Host
         if (name == "Player") prefab.AddComponent<Player>();
         else
         {
-            prefab.AddComponent<Humanoid>().m_name = name;
+            var creature = prefab.AddComponent<Humanoid>();
+            creature.m_name = name;
+            creature.m_health = name == "Greydwarf" ? 100f : 800f;
+            creature.m_boss = name is "gd_king" or "Eikthyr";
             prefab.AddComponent<MonsterAI>();
             prefab.AddComponent<CharacterDrop>();
         }
