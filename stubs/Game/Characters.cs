@@ -32,6 +32,8 @@ public class Character : MonoBehaviour, IMonoUpdater
     protected SEMan m_seman;
     protected int m_level = 1;
     protected bool m_swimming;
+    protected Vector3 m_pushVelocity;
+    protected float m_staggerTimer;
 
     public static List<Character> GetAllCharacters() => s_characters;
 
@@ -78,11 +80,14 @@ public class Character : MonoBehaviour, IMonoUpdater
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateWalking(float dt)
     {
-        float speed = m_run ? m_runSpeed : m_speed;
+        float speed = IsStaggering() ? 0f : m_run ? m_runSpeed : m_speed;
+        m_staggerTimer -= dt;
         m_seman.ApplyStatusEffectSpeedMods(ref speed, m_moveDir);
         if (m_body)
         {
-            var v = m_moveDir * speed;
+            // The push fades at a rate that carries the body half its starting speed in metres.
+            var v = m_moveDir * speed + m_pushVelocity;
+            m_pushVelocity *= Mathf.Exp(-2f * dt);
             m_body.linearVelocity = new Vector3(v.x, m_body.linearVelocity.y, v.z);
         }
         if (IsOnGround())
@@ -120,7 +125,9 @@ public class Character : MonoBehaviour, IMonoUpdater
         if (IsDead()) return;
         m_seman.OnDamaged(hit, hit.GetAttacker());
         m_health -= hit.GetTotalDamage();
-        if (m_body && hit.m_pushForce > 0f) m_body.AddForce(hit.m_dir * hit.m_pushForce, ForceMode.VelocityChange);
+        // A push is a speed that fades; a hit heavy for the body's health staggers it for a second.
+        if (hit.m_pushForce > 0f) m_pushVelocity += hit.m_dir * hit.m_pushForce / GetMass();
+        if (hit.m_staggerMultiplier * (hit.GetTotalDamage() + hit.m_pushForce) > m_health) m_staggerTimer = 1f;
         if (m_health <= 0f) { m_health = 0f; OnDeath(); }
     }
 
@@ -163,7 +170,7 @@ public class Character : MonoBehaviour, IMonoUpdater
     public virtual bool InGhostMode() => false;
     public virtual bool IsDebugFlying() => false;
     public virtual bool IsAttached() => false;
-    public virtual bool IsStaggering() => false;
+    public virtual bool IsStaggering() => m_staggerTimer > 0f;
     public virtual bool IsBlocking() => false;
     public virtual bool InDodge() => false;
     public virtual bool InAttack() => false;

@@ -147,6 +147,8 @@ public class BaseAI : MonoBehaviour, IUpdateAI
 public class MonsterAI : BaseAI
 {
     public bool m_sleeping;
+    public float m_attackDamage = 20f;
+    private float m_attackTimer;
     private bool m_despawnInDay;
 
     public override bool UpdateAI(float deltaTime)
@@ -158,6 +160,16 @@ public class MonsterAI : BaseAI
         var dir = m_targetCreature ? (m_targetCreature.transform.position - transform.position) : Vector3.zero;
         dir.y = 0f;
         m_character.SetMoveDir(dir.magnitude > 2f ? dir.normalized : Vector3.zero);
+        // Strikes its target within reach every two seconds, unless staggered.
+        m_attackTimer -= deltaTime;
+        if (m_targetCreature && dir.magnitude < 2.5f && m_attackTimer <= 0f && !m_character.IsStaggering())
+        {
+            m_attackTimer = 2f;
+            var hit = new HitData { m_point = m_targetCreature.GetCenterPoint(), m_dir = dir.normalized };
+            hit.m_damage.m_blunt = m_attackDamage;
+            hit.SetAttacker(m_character);
+            m_targetCreature.Damage(hit);
+        }
         return true;
     }
 

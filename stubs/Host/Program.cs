@@ -43,9 +43,9 @@ public static class Host
             main.AddComponent(type);
         var scene = main.AddComponent<ZNetScene>();
         var staff = Item("StaffFireball");
-        var fireball = Fireball();
+        var fireball = Shot("staff_fireball_projectile");
         staff.GetComponent<ItemDrop>().m_itemData.m_shared.m_attack.m_attackProjectile = fireball;
-        scene.m_prefabs.AddRange(new[] { Item("HelmetRootCrown"), Item("Wishbone"), staff, fireball, Creature("Player") });
+        scene.m_prefabs.AddRange(new[] { Item("HelmetRootCrown"), Item("Wishbone"), staff, fireball, Shot("projectile_meteor"), Creature("Player") });
         // The game's effects the mod plays; the potion's glow carries the particle shader.
         foreach (var name in new[] { "vfx_Potion_health_medium", "vfx_sledge_iron_hit", "sfx_sledge_iron_hit", "fx_DvergerMage_Nova_ring",
             "fx_GP_Activation", "sfx_thunder", "sfx_staff_lightning_fire", "fx_chainlightning_hit", "sfx_staff_trollstav_meteorite", "vfx_StaffShield", "vfx_Frosted" })
@@ -92,6 +92,7 @@ public static class Host
                 Engine.Frame(Frame);
                 ZInput.s_pressed.Remove(key);
                 ZInput.s_keys.Remove(key);
+                Engine.Frame(Frame);
                 break;
             case "hold": ZInput.s_keys.Add(Key(words[1])); break;
             case "release": ZInput.s_keys.Remove(Key(words[1])); break;
@@ -186,9 +187,9 @@ public static class Host
         return status;
     }
 
-    private static GameObject Fireball()
+    private static GameObject Shot(string name)
     {
-        var prefab = Prefab("staff_fireball_projectile");
+        var prefab = Prefab(name);
         prefab.AddComponent<Projectile>().m_gravity = 2f;
         return prefab;
     }
