@@ -94,7 +94,7 @@ public class BaseAI : MonoBehaviour, IUpdateAI
     protected Character m_character;
     protected Character m_targetCreature;
     protected float m_timeSinceHurt = 99f;
-    public float m_viewRange = 30f;
+    public float m_viewRange = 40f;
     public float m_hearRange = 20f;
 
     protected virtual void Awake()

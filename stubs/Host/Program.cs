@@ -135,7 +135,9 @@ public static class Host
         {
             var body = c.GetComponent<Rigidbody>();
             var effects = string.Join(",", c.GetSEMan().GetStatusEffects().Select(e => e.name));
-            Console.WriteLine($"{c.name} at {c.transform.position} velocity {(body ? body.linearVelocity : Vector3.zero)} health {c.GetHealth():0.#} stamina {c.GetStamina():0.#} effects [{effects}]");
+            var animator = c.GetComponentInChildren<Animator>();
+            var tempo = animator && animator.speed != 1f ? $" animation {animator.speed:0.##}" : "";
+            Console.WriteLine($"{c.name} at {c.transform.position} velocity {(body ? body.linearVelocity : Vector3.zero)} health {c.GetHealth():0.#} stamina {c.GetStamina():0.#} effects [{effects}]{tempo}");
         }
         foreach (var shot in UnityEngine.Object.FindObjectsByType<Projectile>(FindObjectsSortMode.None))
             Console.WriteLine($"{shot.name} at {shot.transform.position} velocity {shot.GetVelocity()}");
