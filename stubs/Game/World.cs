@@ -560,7 +560,8 @@ public class EnvMan : MonoBehaviour
     {
         if (ZNet.instance == null || instance == null) return true;
         double fraction = ZNet.instance.GetTimeSeconds() % instance.m_dayLengthSec / instance.m_dayLengthSec;
-        return fraction > 0.25 && fraction < 0.75;
+        // Morning comes at 0.15 of the day and evening at 0.85.
+        return fraction >= 0.15 && fraction < 0.85;
     }
 
     public bool IsTimeSkipping() => m_skipTime;

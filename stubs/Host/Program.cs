@@ -64,6 +64,9 @@ public static class Host
         s_terminal = main.AddComponent<Terminal>();
         Terminal.InitTerminal();
         Jotunn.Managers.GUIManager.CustomGUIFront = new GameObject("CustomGUIFront");
+        var mist = new GameObject("Mist", typeof(ParticleSystem), typeof(ParticleMist)).GetComponent<ParticleSystem>();
+        mist.emission.enabled = true;
+        mist.Play();
         Player.m_localPlayer = UnityEngine.Object.Instantiate(main.GetComponent<Game>().m_playerPrefab, Vector3.zero, Quaternion.identity).GetComponent<Player>();
         Engine.Frame(Frame);
         Flush();
@@ -130,7 +133,10 @@ public static class Host
 
     private static void Look(Player player)
     {
-        Console.WriteLine($"time {ZNet.instance.GetTimeSeconds():0.0} day {EnvMan.IsDay()} weather {EnvMan.instance.GetCurrentEnvironment()}");
+        var forced = EnvMan.instance.m_forceEnv != "" ? " (forced)" : "";
+        Console.WriteLine($"time {ZNet.instance.GetTimeSeconds():0.0} day {EnvMan.IsDay()} weather {EnvMan.instance.GetCurrentEnvironment()}{forced}");
+        foreach (var mist in UnityEngine.Object.FindObjectsByType<ParticleMist>(FindObjectsSortMode.None))
+            Console.WriteLine($"mist {mist.GetComponent<ParticleSystem>().particleCount} particles");
         foreach (var c in Character.GetAllCharacters().Where(c => Vector3.Distance(c.transform.position, player.transform.position) < 60f))
         {
             var body = c.GetComponent<Rigidbody>();

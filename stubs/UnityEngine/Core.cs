@@ -508,6 +508,8 @@ namespace UnityEngine
             }
             Time.time += Time.deltaTime;
             foreach (var b in Live()) Call(b, "Update");
+            foreach (var g in s_objects.ToArray().Where(g => g && g.activeInHierarchy))
+                foreach (var particles in g.m_components.OfType<ParticleSystem>().ToArray()) particles.Step();
             RunRoutines();
             foreach (var (at, action) in s_later.Where(l => l.at <= Time.time).ToArray())
             {

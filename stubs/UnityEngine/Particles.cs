@@ -116,7 +116,8 @@ namespace UnityEngine
         public int particleCount { get; private set; }
 
         void Awake() { if (main.playOnAwake) Play(); }
-        void Update() { if (isPlaying && emission.enabled) particleCount = Mathf.Min(main.maxParticles, particleCount + 1); }
+        /// <summary>One frame of the engine's own particle step: a playing system emits one more.</summary>
+        internal void Step() { if (isPlaying && emission.enabled) particleCount = Mathf.Min(main.maxParticles, particleCount + 1); }
         public void Play() => isPlaying = true;
         public void Play(bool withChildren) => isPlaying = true;
         public void Stop() => isPlaying = false;
