@@ -12,7 +12,7 @@ public class TimeTests
             "press P", "wait 1", "look", "press P", "wait 2", "look");
         Assert.Contains("velocity (0.00, 0.00, -1.20) health 800 stamina 100 effects [RoP_Slowed] animation 0.3", output);
         Assert.Contains("Power of Time off.", output);
-        Assert.Contains("velocity (0.00, 0.00, -4.00) health 800 stamina 100 effects []\n", After(output, "> look").Replace("\r", ""));
+        Assert.Contains("velocity (0.00, 0.00, -4.00) health 800 stamina 100 effects [] target", After(output, "> look"));
     }
 
     [Fact]

@@ -85,16 +85,18 @@ public class Character : MonoBehaviour, IMonoUpdater
         m_seman.ApplyStatusEffectSpeedMods(ref speed, m_moveDir);
         if (m_body)
         {
-            // The push fades at a rate that carries the body half its starting speed in metres.
+            // Walking falls under gravity; the push fades at a rate that carries the body half its
+            // starting speed in metres.
+            m_body.useGravity = true;
             var v = m_moveDir * speed + m_pushVelocity;
             m_pushVelocity *= Mathf.Exp(-2f * dt);
             m_body.linearVelocity = new Vector3(v.x, m_body.linearVelocity.y, v.z);
         }
         if (IsOnGround())
         {
-            // A fall ends on landing: its height is the fall damage the effects may change.
+            // A player's fall ends on landing: its height is the fall damage the effects may change.
             float fall = m_maxAirAltitude - transform.position.y;
-            if (m_lastGroundTouch > 0.1f && fall > 4f)
+            if (IsPlayer() && m_lastGroundTouch > 0.1f && fall > 4f)
             {
                 float damage = (fall - 4f) * 8f;
                 m_seman.ModifyFallDamage(damage, ref damage);
@@ -302,6 +304,7 @@ public class Player : Humanoid
         if (ZInput.GetButton("Attack")) StartAttack(null, false);
         if (ZInput.GetButton("SecondaryAttack")) StartAttack(null, true);
         if (ZInput.GetButton("Jump")) Jump();
+        m_run = ZInput.GetKey(KeyCode.LeftShift);
         if (ZInput.GetButton("Use")) (Near<Interactable>(3f) as Interactable)?.Interact(this, false, false);
     }
 

@@ -2,6 +2,7 @@
 // makes a small world with a local Player, loads the plug-in as BepInEx does, fires what the game
 // and Jotunn fire, then runs frames and reads a script from stdin (see README).
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -25,6 +26,8 @@ public static class Host
     {
         Console.SetOut(output);
         Directory.CreateDirectory(Paths.ConfigPath);
+        // A game client with a screen, though nothing is drawn.
+        SystemInfo.graphicsDeviceType = UnityEngine.Rendering.GraphicsDeviceType.Vulkan;
         s_prefabs = new GameObject("Prefabs").transform;
         s_prefabs.gameObject.SetActive(false);
 
@@ -143,7 +146,8 @@ public static class Host
             var effects = string.Join(",", c.GetSEMan().GetStatusEffects().Select(e => e.name));
             var animator = c.GetComponentInChildren<Animator>();
             var tempo = animator && animator.speed != 1f ? $" animation {animator.speed:0.##}" : "";
-            Console.WriteLine($"{c.name} at {c.transform.position} velocity {(body ? body.linearVelocity : Vector3.zero)} health {c.GetHealth():0.#} stamina {c.GetStamina():0.#} effects [{effects}]{tempo}");
+            var target = c.GetBaseAI() && c.GetBaseAI().GetTargetCreature() ? " target " + c.GetBaseAI().GetTargetCreature().name : "";
+            Console.WriteLine($"{c.name} at {c.transform.position} velocity {(body ? body.linearVelocity : Vector3.zero)} health {c.GetHealth():0.#} stamina {c.GetStamina():0.#} effects [{effects}]{tempo}{target}");
         }
         foreach (var shot in UnityEngine.Object.FindObjectsByType<Projectile>(FindObjectsSortMode.None))
             Console.WriteLine($"{shot.name} at {shot.transform.position} velocity {shot.GetVelocity()}");
@@ -225,10 +229,24 @@ public static class Host
         visual.transform.SetParent(prefab.transform, false);
         visual.AddComponent<Animator>();
         visual.AddComponent<CharacterAnimEvent>();
-        var armature = new GameObject("Armature");
-        armature.transform.SetParent(visual.transform, false);
-        new GameObject("RightHand").transform.SetParent(armature.transform, false);
-        new GameObject("LeftHandRing1").transform.SetParent(armature.transform, false);
+        var bones = new Dictionary<string, Transform> { ["Armature"] = new GameObject("Armature").transform };
+        bones["Armature"].SetParent(visual.transform, false);
+        foreach (var bone in s_bones.Concat(s_bones.Where(b => b.StartsWith("Left")).Select(b => b.Replace("Left", "Right").Replace(" 0.", " -0."))))
+        {
+            var part = bone.Split(' ');
+            var made = new GameObject(part[0]).transform;
+            made.SetParent(bones[part[1]], false);
+            made.localPosition = new Vector3(float.Parse(part[2]), float.Parse(part[3]), float.Parse(part[4]));
+            bones[part[0]] = made;
+        }
         return prefab;
     }
+
+    /// <summary>A body's bones: name, parent, and place on the parent (x y z); the right side mirrors the left.</summary>
+    private static readonly string[] s_bones =
+    {
+        "Hips Armature 0 1 0", "Spine Hips 0 0.1 0", "Spine1 Spine 0 0.15 0", "Spine2 Spine1 0 0.15 0", "Neck Spine2 0 0.2 0", "Head Neck 0 0.1 0",
+        "LeftShoulder Spine2 0.05 0.15 0", "LeftArm LeftShoulder 0.12 0 0", "LeftForeArm LeftArm 0.28 0 0", "LeftHand LeftForeArm 0.25 0 0",
+        "LeftHandRing1 LeftHand 0.08 0 0.02", "LeftUpLeg Hips 0.1 -0.05 0", "LeftLeg LeftUpLeg 0 -0.45 0", "LeftFoot LeftLeg 0 -0.42 0", "LeftToeBase LeftFoot 0 -0.05 0.12",
+    };
 }

@@ -286,5 +286,5 @@ namespace UnityEngine.Rendering
     public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
     public enum LightProbeUsage { Off, BlendProbes }
     public enum ReflectionProbeUsage { Off, BlendProbes }
-    public enum GraphicsDeviceType { Null = 4 }
+    public enum GraphicsDeviceType { Null = 4, Vulkan = 21 }
 }
