@@ -230,6 +230,7 @@ public class Humanoid : Character
             m_rightItem = item;
         }
         item.m_equipped = true;
+        GetComponent<VisEquipment>()?.SetItem(Slot(item), item.m_dropPrefab);
         if (item.m_shared.m_equipStatusEffect) m_seman.AddStatusEffect(item.m_shared.m_equipStatusEffect);
         return true;
     }
@@ -240,10 +241,12 @@ public class Humanoid : Character
         if (m_utilityItem == item) m_utilityItem = null;
         if (m_rightItem == item) m_rightItem = null;
         item.m_equipped = false;
+        GetComponent<VisEquipment>()?.SetItem(Slot(item), null);
         if (item.m_shared.m_equipStatusEffect) m_seman.RemoveStatusEffect(item.m_shared.m_equipStatusEffect.NameHash());
     }
 
     public ItemDrop.ItemData GetRightItem() => m_rightItem;
+    private static string Slot(ItemDrop.ItemData item) => item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Utility ? "utility" : "right";
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool HideHandItems(bool onlyRightHand = false, bool animation = true)
@@ -624,10 +627,28 @@ public class SE_Shield : StatusEffect
     public EffectList m_hitEffects = new EffectList(), m_breakEffects = new EffectList();
 }
 
+/// <summary>Dresses the body: an item's "attach_bone" children go on those bones, a held item's "attach" in the right hand.</summary>
 public class VisEquipment : MonoBehaviour
 {
     public int m_modelIndex;
+    public readonly Dictionary<string, List<GameObject>> m_worn = new Dictionary<string, List<GameObject>>();
     public int GetModelIndex() => m_modelIndex;
+
+    public void SetItem(string slot, GameObject prefab)
+    {
+        if (m_worn.TryGetValue(slot, out var old)) foreach (var instance in old) Destroy(instance);
+        m_worn[slot] = new List<GameObject>();
+        if (!prefab) return;
+        foreach (Transform child in prefab.transform)
+        {
+            var bone = child.name.StartsWith("attach_") ? Utils.FindChild(transform, child.name.Substring(7))
+                : child.name == "attach" && slot == "right" ? Utils.FindChild(transform, "RightHand") : null;
+            if (!bone) continue;
+            var instance = Instantiate(child.gameObject, bone, false);
+            instance.SetActive(true);
+            m_worn[slot].Add(instance);
+        }
+    }
 }
 
 public class ZSyncAnimation : MonoBehaviour

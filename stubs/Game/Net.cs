@@ -251,7 +251,8 @@ public class GameCamera : MonoBehaviour
     private void Awake() => instance = this;
     public void SetTempFOV(float fov, float time) { m_tempFov = fov; m_tempFovTime = time; }
     public void ResetTempFOV() => m_tempFov = 0f;
-    public void AddShake(Vector3 point, float range, float strength, bool continous) { }
+    public float m_shake;
+    public void AddShake(Vector3 point, float range, float strength, bool continous) => m_shake = Mathf.Max(m_shake, strength);
 }
 
 public class Hud : MonoBehaviour

@@ -104,9 +104,11 @@ public static class Host
             case "release": ZInput.s_keys.Remove(Key(words[1])); break;
             case "button": ZInput.s_buttons.Add(words[1]); Engine.Frame(Frame); ZInput.s_buttons.Remove(words[1]); break;
             case "equip":
+            case "unequip":
                 var item = player.GetInventory().GetAllItems().Find(i => i.m_dropPrefab && i.m_dropPrefab.name == words[1]);
-                if (item != null) player.EquipItem(item);
-                else Console.WriteLine("no " + words[1] + " in the inventory");
+                if (item == null) Console.WriteLine("no " + words[1] + " in the inventory");
+                else if (words[0] == "equip") player.EquipItem(item);
+                else player.UnequipItem(item);
                 break;
             case "spawn":
                 var prefab = ZNetScene.instance.GetPrefab(words[1]);
@@ -149,6 +151,14 @@ public static class Host
             var target = c.GetBaseAI() && c.GetBaseAI().GetTargetCreature() ? " target " + c.GetBaseAI().GetTargetCreature().name : "";
             Console.WriteLine($"{c.name} at {c.transform.position} velocity {(body ? body.linearVelocity : Vector3.zero)} health {c.GetHealth():0.#} stamina {c.GetStamina():0.#} effects [{effects}]{tempo}{target}");
         }
+        foreach (var effect in player.GetSEMan().GetStatusEffects().Where(e => e.m_icon))
+            Console.WriteLine($"icon {effect.name} {effect.m_icon.texture.width}x{effect.m_icon.texture.height}, {effect.m_icon.texture.GetPixels32().Count(p => p.a > 0)} pixels painted");
+        var played = UnityEngine.Object.FindObjectsByType<ZNetView>(FindObjectsSortMode.None).Select(v => v.name).Where(n => n.StartsWith("fx_") || n.StartsWith("vfx_") || n.StartsWith("sfx_"));
+        if (played.Any()) Console.WriteLine($"effects played: {string.Join(", ", played)}");
+        if (GameCamera.instance.m_shake > 0f) Console.WriteLine($"camera shake {GameCamera.instance.m_shake}");
+        GameCamera.instance.m_shake = 0f;
+        foreach (var worn in player.GetComponent<VisEquipment>().m_worn.Values.SelectMany(w => w))
+            Console.WriteLine($"worn {worn.name} on {worn.transform.parent.name} [{string.Join(", ", worn.transform.Cast<Transform>().Select(t => t.name))}]");
         foreach (var shot in UnityEngine.Object.FindObjectsByType<Projectile>(FindObjectsSortMode.None))
             Console.WriteLine($"{shot.name} at {shot.transform.position} velocity {shot.GetVelocity()}");
         foreach (var text in Labels()) Console.WriteLine("gui: " + text.text);
