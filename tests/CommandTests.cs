@@ -43,6 +43,17 @@ public class CommandTests
     }
 
     [Fact]
+    public void ALairSpawnsItsGuardianWithEscortsAndTheGuardianDropsItsRing()
+    {
+        var lair = Script.Run("wait 1", "goto 174 2420", "wait 1.5", "look");
+        Assert.Contains("RoP_Guardian_Time(Clone) at", lair);
+        Assert.Equal(2, System.Text.RegularExpressions.Regex.Matches(lair, @"RoP_Guardian_TimeEscort\(Clone\) at").Count);
+        var output = Script.Run("devcommands", "rings give fury", "equip RoP_RingFury", "rings guardian time", "wait 0.5", "aim 5 0",
+            "button Attack", "wait 1", "button Attack", "wait 1", "button Attack", "wait 1", "button Attack", "wait 1", "goto 1 14", "wait 0.5", "rings");
+        Assert.Contains("Ring of Time: carried", output);
+    }
+
+    [Fact]
     public void TheAltarNamesMissingRingsThenForgesTheEternalRing()
     {
         var output = Script.Run("devcommands", "rings give speed", "rings altar", "move 0 1", "wait 0.5", "move 0 0",

@@ -39,6 +39,7 @@ public static class Host
 
         // The game: its managers, its prefabs, then the world and the local player.
         WorldGenerator.instance = new WorldGenerator(1);
+        Physics.ground = new GameObject("Terrain") { layer = LayerMask.NameToLayer("terrain") }.AddComponent<BoxCollider>();
         ZRoutedRpc.instance = new ZRoutedRpc();
         var main = new GameObject("_GameMain");
         main.SetActive(false);
