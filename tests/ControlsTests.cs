@@ -42,6 +42,17 @@ public class ControlsTests
     }
 
     [Fact]
+    public void TheDashTakesTheHideKeyOnlyWithItsModifier()
+    {
+        var output = Script.Run("devcommands", "rings give speed", "rings give fury", "equip RoP_RingSpeed", "equip RoP_RingFury",
+            "press R", "look", "press R", "hold LeftShift", "press R", "release LeftShift", "wait 0.6", "look");
+        var hidden = output.Substring(output.IndexOf("> look"), output.LastIndexOf("> look") - output.IndexOf("> look"));
+        Assert.DoesNotContain("on RightHand", hidden);
+        Assert.Contains("Dash start: Ground", output);
+        Assert.Contains("worn attach(Clone) on RightHand", output.Substring(output.LastIndexOf("> look")));
+    }
+
+    [Fact]
     public void TheKeyMenuRebindsAKeyAndSavesIt()
     {
         var (output, config) = Script.RunWithConfig("devcommands", "rings give force", "equip RoP_RingForce",

@@ -253,11 +253,17 @@ public class Humanoid : Character
     {
         if (m_handItemsHidden || m_rightItem == null) return false;
         m_handItemsHidden = true;
+        GetComponent<VisEquipment>()?.SetItem("right", null);
         return true;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void ShowHandItems(bool onlyRightHand = false, bool animation = true) => m_handItemsHidden = false;
+    public void ShowHandItems(bool onlyRightHand = false, bool animation = true)
+    {
+        if (!m_handItemsHidden) return;
+        m_handItemsHidden = false;
+        if (m_rightItem != null) GetComponent<VisEquipment>()?.SetItem("right", m_rightItem.m_dropPrefab);
+    }
 
     /// <summary>Starts the right hand's attack, which triggers at once.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -307,6 +313,8 @@ public class Player : Humanoid
         if (ZInput.GetButton("Attack")) StartAttack(null, false);
         if (ZInput.GetButton("SecondaryAttack")) StartAttack(null, true);
         if (ZInput.GetButton("Jump")) Jump();
+        // R, the game's key for hiding and showing the hand items.
+        if (ZInput.GetKeyDown(KeyCode.R)) { if (m_handItemsHidden) ShowHandItems(); else HideHandItems(); }
         m_run = ZInput.GetKey(KeyCode.LeftShift);
         if (ZInput.GetButton("Use")) (Near<Interactable>(3f) as Interactable)?.Interact(this, false, false);
     }
