@@ -10,9 +10,9 @@ public class SkyTests
             "press P", "wait 1", "look", "hold LeftAlt", "press P", "release LeftAlt", "wait 1", "look");
         Assert.Contains("weather ThunderStorm (forced)", output);
         Assert.Contains("[message] The sky clears", output);
-        Assert.Contains("weather Clear (forced)\nmist 1 particles", output.Replace("\r", ""));
+        Assert.Matches(@"weather Clear \(forced\)\r?\nwater .*\r?\nmist 1 particles", output);
         Assert.Contains("[message] The weather is the game's again", output);
-        Assert.Matches(@"weather Clear\r?\nmist [2-9]\d particles", output);
+        Assert.Matches(@"weather Clear\r?\nwater .*\r?\nmist [2-9]\d particles", output);
     }
 
     [Fact]

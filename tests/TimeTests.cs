@@ -31,6 +31,7 @@ public class TimeTests
         var output = Script.Run("devcommands", "rings give stillness", "equip RoP_RingStillness", "spawn Greydwarf 0 10",
             "spawn Greydwarf 0 35", "spawn Eikthyr 10 0", "press P", "wait 1", "look", "press P", "wait 0.5", "look");
         var still = output.Substring(output.IndexOf("> look"));
+        Assert.Matches(@"water waves at 0\.[01]\d s", still);
         Assert.Matches(@"Greydwarf\(Clone\) at \(0\.00, 0\.00, 9\.\d\d\) velocity \(0\.00, 0\.00, 0\.00\)", still);
         Assert.Matches(@"Greydwarf\(Clone\) at \(0\.00, 0\.00, 3[0-4]\.\d\d\) velocity \(0\.00, 0\.00, -4\.00\)", still);
         Assert.Matches(@"Eikthyr\(Clone\) at \([5-8]\.\d\d, 0\.00, 0\.00\) velocity \(-4\.00", still);

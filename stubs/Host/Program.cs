@@ -68,6 +68,9 @@ public static class Host
         s_terminal = main.AddComponent<Terminal>();
         Terminal.InitTerminal();
         Jotunn.Managers.GUIManager.CustomGUIFront = new GameObject("CustomGUIFront");
+        var water = new GameObject("Water").AddComponent<WaterVolume>();
+        water.m_waterSurface = new GameObject("WaterSurface").AddComponent<MeshRenderer>();
+        water.m_waterSurface.sharedMaterial = new Material(Shader.Find("Custom/Water"));
         var mist = new GameObject("Mist", typeof(ParticleSystem), typeof(ParticleMist)).GetComponent<ParticleSystem>();
         mist.emission.enabled = true;
         mist.Play();
@@ -141,6 +144,8 @@ public static class Host
     {
         var forced = EnvMan.instance.m_forceEnv != "" ? " (forced)" : "";
         Console.WriteLine($"time {ZNet.instance.GetTimeSeconds():0.0} day {EnvMan.IsDay()} weather {EnvMan.instance.GetCurrentEnvironment()}{forced}");
+        foreach (var water in UnityEngine.Object.FindObjectsByType<WaterVolume>(FindObjectsSortMode.None))
+            Console.WriteLine($"water waves at {water.m_waterSurface.material.GetFloat("_WaterTime"):0.00} s");
         foreach (var mist in UnityEngine.Object.FindObjectsByType<ParticleMist>(FindObjectsSortMode.None))
             Console.WriteLine($"mist {mist.GetComponent<ParticleSystem>().particleCount} particles");
         foreach (var c in Character.GetAllCharacters().Where(c => Vector3.Distance(c.transform.position, player.transform.position) < 60f))

@@ -45,19 +45,21 @@ namespace UnityEngine
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
         public string[] shaderKeywords { get => _keywords.ToArray(); set { _keywords.Clear(); foreach (var k in value) _keywords.Add(k); } }
-        public void SetFloat(string n, float v) => _values[n] = v;
+        /// <summary>A property by name is the same property as by its id.</summary>
+        static string K(string name) => "#" + Shader.PropertyToID(name);
+        public void SetFloat(string n, float v) => _values[K(n)] = v;
         public void SetFloat(int id, float v) => _values["#" + id] = v;
-        public void SetInt(string n, int v) => _values[n] = (float)v;
-        public void SetColor(string n, Color v) => _values[n] = v;
+        public void SetInt(string n, int v) => _values[K(n)] = (float)v;
+        public void SetColor(string n, Color v) => _values[K(n)] = v;
         public void SetColor(int id, Color v) => _values["#" + id] = v;
-        public void SetVector(string n, Vector4 v) => _values[n] = v;
+        public void SetVector(string n, Vector4 v) => _values[K(n)] = v;
         public void SetVector(int id, Vector4 v) => _values["#" + id] = v;
-        public void SetTexture(string n, Texture v) => _values[n] = v;
+        public void SetTexture(string n, Texture v) => _values[K(n)] = v;
         public void SetTexture(int id, Texture v) => _values["#" + id] = v;
-        public float GetFloat(string n) => _values.TryGetValue(n, out var v) && v is float f ? f : 0f;
-        public Color GetColor(string n) => _values.TryGetValue(n, out var v) && v is Color c ? c : Color.white;
-        public Texture GetTexture(string n) => _values.TryGetValue(n, out var v) ? v as Texture : null;
-        public bool HasProperty(string n) => _values.ContainsKey(n);
+        public float GetFloat(string n) => _values.TryGetValue(K(n), out var v) && v is float f ? f : 0f;
+        public Color GetColor(string n) => _values.TryGetValue(K(n), out var v) && v is Color c ? c : Color.white;
+        public Texture GetTexture(string n) => _values.TryGetValue(K(n), out var v) ? v as Texture : null;
+        public bool HasProperty(string n) => _values.ContainsKey(K(n));
         public void EnableKeyword(string k) => _keywords.Add(k);
         public void DisableKeyword(string k) => _keywords.Remove(k);
         public bool IsKeywordEnabled(string k) => _keywords.Contains(k);
