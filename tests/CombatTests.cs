@@ -24,6 +24,7 @@ public class CombatTests
         var output = Script.Run("devcommands", "rings give fury", "equip RoP_RingFury", "spawn Abomination 0 8",
             "spawn Abomination 3 10", "spawn Abomination -3 12", "spawn Abomination 0 40", "aim 10 0", "button Attack", "wait 1", "look");
         Assert.Contains("Power of Fury: lightning struck 3 enemies for 200 each.", output);
+        Assert.Contains("lightning: 3 bolts drawn", output);
         Assert.Equal(3, Regex.Matches(output, @"Abomination\(Clone\) at .* health 600 ").Count);
         Assert.Matches(@"Abomination\(Clone\) at \(0\.00, 0\.00, 40\.00\) .* health 800 ", output);
     }

@@ -6,9 +6,11 @@ public class SkyTests
     [Fact]
     public void StormsCallsAStormThenClearsTheSkyAndMistThenGivesTheWeatherBack()
     {
-        var output = Script.Run("devcommands", "rings give storms", "equip RoP_RingStorms", "press P", "wait 1", "look",
+        var output = Script.Run("devcommands", "rings give storms", "equip RoP_RingStorms", "press P", "wait 10", "look",
             "press P", "wait 1", "look", "hold LeftAlt", "press P", "release LeftAlt", "wait 1", "look");
         Assert.Contains("weather ThunderStorm (forced)", output);
+        Assert.Matches(@"lightning: [2-9] bolts drawn", output);
+        Assert.DoesNotContain("lightning:", output.Substring(output.IndexOf("[message] The sky clears")));
         Assert.Contains("[message] The sky clears", output);
         Assert.Matches(@"weather Clear \(forced\)\r?\nwater .*\r?\nmist 1 particles", output);
         Assert.Contains("[message] The weather is the game's again", output);

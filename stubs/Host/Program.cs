@@ -14,6 +14,7 @@ public static class Host
     private const float Frame = 1f / 50f;
     private static Transform s_prefabs;
     private static Terminal s_terminal;
+    private static readonly HashSet<int> s_bolts = new HashSet<int>();
 
     public static int Main(string[] args)
     {
@@ -125,7 +126,13 @@ public static class Host
                 break;
             case "move": player.SetMoveDir(new Vector3(float.Parse(words[1]), 0f, float.Parse(words[2]))); break;
             case "wait":
-                for (float t = 0f; t < float.Parse(words[1]); t += Frame) Engine.Frame(Frame);
+                for (float t = 0f; t < float.Parse(words[1]); t += Frame)
+                {
+                    Engine.Frame(Frame);
+                    // Each lightning bolt drawn is counted once, for the next look.
+                    foreach (var bolt in UnityEngine.Object.FindObjectsByType<Light>(FindObjectsSortMode.None).Where(l => l.name == "RoP_Bolt"))
+                        s_bolts.Add(bolt.GetInstanceID());
+                }
                 break;
             case "look": Look(player); break;
             case "click":
@@ -161,6 +168,8 @@ public static class Host
             Console.WriteLine($"icon {effect.name} {effect.m_icon.texture.width}x{effect.m_icon.texture.height}, {effect.m_icon.texture.GetPixels32().Count(p => p.a > 0)} pixels painted");
         var played = UnityEngine.Object.FindObjectsByType<ZNetView>(FindObjectsSortMode.None).Select(v => v.name).Where(n => n.StartsWith("fx_") || n.StartsWith("vfx_") || n.StartsWith("sfx_"));
         if (played.Any()) Console.WriteLine($"effects played: {string.Join(", ", played)}");
+        if (s_bolts.Count > 0) Console.WriteLine($"lightning: {s_bolts.Count} bolts drawn");
+        s_bolts.Clear();
         if (GameCamera.instance.m_shake > 0f) Console.WriteLine($"camera shake {GameCamera.instance.m_shake}");
         GameCamera.instance.m_shake = 0f;
         foreach (var worn in player.GetComponent<VisEquipment>().m_worn.Values.SelectMany(w => w))
