@@ -7,7 +7,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public class Character : MonoBehaviour, IMonoUpdater
+public class Character : MonoUpdater
 {
     private static readonly List<Character> s_characters = new List<Character>();
 
@@ -43,10 +43,10 @@ public class Character : MonoBehaviour, IMonoUpdater
             if (Vector3.Distance(c.transform.position, point) < radius) characters.Add(c);
     }
 
-    protected virtual void Awake()
+    protected override void Awake()
     {
+        base.Awake();
         s_characters.Add(this);
-        MonoUpdaters.s_updaters.Add(this);
         m_nview = GetComponent<ZNetView>();
         m_body = GetComponent<Rigidbody>();
         m_seman = new SEMan(this, m_nview);
@@ -54,20 +54,17 @@ public class Character : MonoBehaviour, IMonoUpdater
         if (visual) m_visual = visual.gameObject;
     }
 
-    protected virtual void OnDestroy()
+    protected override void OnDestroy()
     {
+        base.OnDestroy();
         s_characters.Remove(this);
-        MonoUpdaters.s_updaters.Remove(this);
     }
 
-    public void CustomFixedUpdate(float dt)
+    public override void CustomFixedUpdate(float dt)
     {
         m_seman.Update(dt);
         UpdateMotion(dt);
     }
-
-    public void CustomUpdate(float deltaTime, float time) { }
-    public void CustomLateUpdate(float deltaTime) { }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateMotion(float dt)
@@ -316,13 +313,13 @@ public class Player : Humanoid
         // R, the game's key for hiding and showing the hand items.
         if (ZInput.GetKeyDown(KeyCode.R)) { if (m_handItemsHidden) ShowHandItems(); else HideHandItems(); }
         m_run = ZInput.GetKey(KeyCode.LeftShift);
-        if (ZInput.GetButton("Use")) (Near<Interactable>(3f) as Interactable)?.Interact(this, false, false);
+        if (ZInput.GetButton("Use")) Near<Interactable>(3f)?.Interact(this, false, false);
     }
 
     /// <summary>The nearest component of type T within reach, as the player's hover finds it.</summary>
-    public MonoBehaviour Near<T>(float reach) => FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None)
+    public T Near<T>(float reach) where T : class => FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None)
         .Where(c => c is T && Vector3.Distance(c.transform.position, transform.position) <= reach)
-        .OrderBy(c => Vector3.Distance(c.transform.position, transform.position)).FirstOrDefault();
+        .OrderBy(c => Vector3.Distance(c.transform.position, transform.position)).FirstOrDefault() as T;
 
     private bool TakeInput() => !Jotunn.Managers.GUIManager.InputBlocked;
 

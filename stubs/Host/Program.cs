@@ -55,19 +55,20 @@ public static class Host
         foreach (var name in new[] { "vfx_Potion_health_medium", "vfx_sledge_iron_hit", "sfx_sledge_iron_hit", "fx_DvergerMage_Nova_ring",
             "fx_GP_Activation", "sfx_thunder", "sfx_staff_lightning_fire", "fx_chainlightning_hit", "sfx_staff_trollstav_meteorite", "vfx_StaffShield", "vfx_Frosted" })
             scene.m_prefabs.Add(Prefab(name));
-        var glow = scene.m_prefabs.Find(p => p.name == "vfx_Potion_health_medium");
+        GameObject Named(string name) => scene.m_prefabs.Find(p => p.name == name);
+        var glow = Named("vfx_Potion_health_medium");
         glow.AddComponent<ParticleSystem>().GetComponent<ParticleSystemRenderer>().sharedMaterial = new Material(Shader.Find("Particles/Standard Unlit2"));
         foreach (var name in new[] { "gd_king", "Abomination", "SeekerBrute", "StoneGolem", "GoblinBrute", "FallenValkyrie", "TrollFrost", "Wraith", "Hatchling", "Gjall", "Eikthyr", "Deathsquito", "Greydwarf" })
             scene.m_prefabs.Add(Creature(name));
-        main.GetComponent<Game>().m_playerPrefab = scene.m_prefabs.Last(p => p.name == "Player");
+        main.GetComponent<Game>().m_playerPrefab = Named("Player");
         var db = main.AddComponent<ObjectDB>();
         db.m_items.AddRange(scene.m_prefabs.Where(p => p.GetComponent<ItemDrop>()));
-        db.m_StatusEffects.Add(Status<SE_Shield>("Staff_shield", scene.m_prefabs.Find(p => p.name == "vfx_StaffShield")));
-        db.m_StatusEffects.Add(Status<StatusEffect>("Frost", scene.m_prefabs.Find(p => p.name == "vfx_Frosted")));
+        db.m_StatusEffects.Add(Status<SE_Shield>("Staff_shield", Named("vfx_StaffShield")));
+        db.m_StatusEffects.Add(Status<StatusEffect>("Frost", Named("vfx_Frosted")));
         main.SetActive(true);
         main.AddComponent<ZoneSystem>();
+        // The terminal wakes with its commands (Terminal.InitTerminal), as in the game.
         s_terminal = main.AddComponent<Terminal>();
-        Terminal.InitTerminal();
         Jotunn.Managers.GUIManager.CustomGUIFront = new GameObject("CustomGUIFront");
         var water = new GameObject("Water").AddComponent<WaterVolume>();
         water.m_waterSurface = new GameObject("WaterSurface").AddComponent<MeshRenderer>();
@@ -161,7 +162,8 @@ public static class Host
             var effects = string.Join(",", c.GetSEMan().GetStatusEffects().Select(e => e.name));
             var animator = c.GetComponentInChildren<Animator>();
             var tempo = animator && animator.speed != 1f ? $" animation {animator.speed:0.##}" : "";
-            var target = c.GetBaseAI() && c.GetBaseAI().GetTargetCreature() ? " target " + c.GetBaseAI().GetTargetCreature().name : "";
+            var ai = c.GetBaseAI();
+            var target = ai && ai.GetTargetCreature() ? " target " + ai.GetTargetCreature().name : "";
             Console.WriteLine($"{c.name} at {c.transform.position} velocity {(body ? body.linearVelocity : Vector3.zero)} health {c.GetHealth():0.#} stamina {c.GetStamina():0.#} effects [{effects}]{tempo}{target}");
         }
         foreach (var effect in player.GetSEMan().GetStatusEffects().Where(e => e.m_icon))
@@ -177,7 +179,7 @@ public static class Host
         foreach (var shot in UnityEngine.Object.FindObjectsByType<Projectile>(FindObjectsSortMode.None))
             Console.WriteLine($"{shot.name} at {shot.transform.position} velocity {shot.GetVelocity()}");
         foreach (var text in Labels()) Console.WriteLine("gui: " + text.text);
-        if (player.Near<Hoverable>(3f) is Hoverable hover) Console.WriteLine("hover: " + hover.GetHoverText().Replace("\n", " | "));
+        if (player.Near<Hoverable>(3f) is { } hover) Console.WriteLine("hover: " + hover.GetHoverText().Replace("\n", " | "));
     }
 
     /// <summary>The labels shown on the GUI, in the order they were made.</summary>
