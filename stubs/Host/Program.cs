@@ -258,13 +258,18 @@ public static class Host
         visual.AddComponent<CharacterAnimEvent>();
         var bones = new Dictionary<string, Transform> { ["Armature"] = new GameObject("Armature").transform };
         bones["Armature"].SetParent(visual.transform, false);
-        foreach (var bone in s_bones.Concat(s_bones.Where(b => b.StartsWith("Left")).Select(b => b.Replace("Left", "Right").Replace(" 0.", " -0."))))
+        void Add(string bone, float side)
         {
             var part = bone.Split(' ');
             var made = new GameObject(part[0]).transform;
             made.SetParent(bones[part[1]], false);
-            made.localPosition = new Vector3(float.Parse(part[2]), float.Parse(part[3]), float.Parse(part[4]));
+            made.localPosition = new Vector3(side * float.Parse(part[2]), float.Parse(part[3]), float.Parse(part[4]));
             bones[part[0]] = made;
+        }
+        foreach (var bone in s_bones)
+        {
+            Add(bone, 1f);
+            if (bone.StartsWith("Left")) Add(bone.Replace("Left", "Right"), -1f);
         }
         return prefab;
     }
