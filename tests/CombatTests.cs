@@ -4,15 +4,13 @@ using Xunit;
 /// <summary>Force, Fury and Protection, run through the host near spawned enemies.</summary>
 public class CombatTests
 {
-    private static string After(string output, string line) => output.Substring(output.LastIndexOf(line));
-
     [Fact]
     public void ForceThrowsEnemiesButNotBossesAndRefusesDuringCooldown()
     {
         var output = Script.Run("devcommands", "rings give force", "equip RoP_RingForce", "spawn Abomination 0 5",
             "spawn gd_king -5 0", "wait 0.1", "press P", "wait 0.5", "look", "press P");
         Assert.Contains("Power of Force: 1 enemies within 15 m pushed 15 m.", output);
-        var look = After(output, "> look");
+        var look = Script.After(output, "> look");
         Assert.Matches(@"Abomination\(Clone\) at \(0\.00, 0\.00, 1\d\.\d\d\)", look);
         Assert.Matches(@"gd_king\(Clone\) at \(-[1-4]\.\d\d", look);
         Assert.Matches(@"\[message\] Power of Force ready in \d+s", look);
@@ -57,6 +55,6 @@ public class CombatTests
         Assert.Contains("[message] Your shield has broken", output);
         Assert.Contains("health 60 stamina 100 effects [RoP_Cooldown_Shield]", output);
         Assert.Equal(2, Regex.Matches(output, "shield up, 500 damage to go").Count);
-        Assert.Contains("effects [RoP_Shield]", After(output, "> look"));
+        Assert.Contains("effects [RoP_Shield]", Script.After(output, "> look"));
     }
 }

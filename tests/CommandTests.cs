@@ -62,7 +62,7 @@ public class CommandTests
         Assert.Contains("The altar needs all 12 rings. Missing: Ring of Force, Ring of Time", output);
         Assert.Contains("Ring of Speed: carried", output);
         Assert.Contains("The 12 are one: you have forged the Eternal Ring", output);
-        var after = output.Substring(output.LastIndexOf("Rings of Power:"));
+        var after = Script.After(output, "Rings of Power:");
         Assert.Contains("Ring of Speed: carried", after);
         Assert.Contains("Ring of Force: not carried", after);
         Assert.Contains("The Eternal Ring: carried", after);

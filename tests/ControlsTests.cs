@@ -46,10 +46,10 @@ public class ControlsTests
     {
         var output = Script.Run("devcommands", "rings give speed", "rings give fury", "equip RoP_RingSpeed", "equip RoP_RingFury",
             "press R", "look", "press R", "hold LeftShift", "press R", "release LeftShift", "wait 0.6", "look");
-        var hidden = output.Substring(output.IndexOf("> look"), output.LastIndexOf("> look") - output.IndexOf("> look"));
+        var hidden = Script.Between(output, "> look");
         Assert.DoesNotContain("on RightHand", hidden);
         Assert.Contains("Dash start: Ground", output);
-        Assert.Contains("worn attach(Clone) on RightHand", output.Substring(output.LastIndexOf("> look")));
+        Assert.Contains("worn attach(Clone) on RightHand", Script.After(output, "> look"));
     }
 
     [Fact]
@@ -61,7 +61,7 @@ public class ControlsTests
         Assert.Contains("gui: Eternal Ring: weather back to the game", output);
         Assert.Contains("Key for 'Single ring: its power' set to K + LeftAlt.", output);
         Assert.Contains("RingPower = K + LeftAlt", config);
-        var closed = output.Substring(output.LastIndexOf("> look"));
+        var closed = Script.After(output, "> look");
         Assert.DoesNotContain("gui:", closed);
         Assert.Single(Regex.Matches(closed, "Power of Force: 0 enemies"));
         Assert.True(closed.IndexOf("Power of Force") > closed.IndexOf("> press K"));

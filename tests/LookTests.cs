@@ -10,10 +10,10 @@ public class LookTests
         var output = Script.Run("devcommands", "rings give speed", "equip RoP_RingSpeed", "wait 0.1", "look",
             "unequip RoP_RingSpeed", "wait 0.1", "look");
         Assert.Contains("aura Emerald", output);
-        var worn = output.Substring(output.IndexOf("> look"), output.LastIndexOf("> look") - output.IndexOf("> look"));
+        var worn = Script.Between(output, "> look");
         Assert.Contains("worn attach_LeftHandRing1(Clone) on LeftHandRing1 [visual]", worn);
         Assert.Contains("worn attach_Armature(Clone) on Armature [aura]", worn);
-        Assert.DoesNotContain("worn ", output.Substring(output.LastIndexOf("> look")));
+        Assert.DoesNotContain("worn ", Script.After(output, "> look"));
     }
 
     [Fact]

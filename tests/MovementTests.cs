@@ -3,8 +3,6 @@ using Xunit;
 /// <summary>Invisibility, Flight and Gravity, run through the host.</summary>
 public class MovementTests
 {
-    private static string After(string output, string line) => output.Substring(output.LastIndexOf(line));
-
     [Fact]
     public void InvisibilityStopsEnemiesTargetingUntilAnAttackShowsThePlayer()
     {
@@ -15,8 +13,8 @@ public class MovementTests
         var unseen = output.Substring(output.IndexOf("> wait 2"));
         Assert.Contains("Drawing Player as a heat haze.", unseen);
         Assert.Matches(@"Greydwarf\(Clone\) at .* velocity \(0\.00, 0\.00, 0\.00\) health 100 stamina 100 effects \[\]\r?\n", unseen);
-        Assert.Contains("effects [RoP_InvisibleOn,RoP_Seen]", After(output, "> look"));
-        Assert.Contains("target Player(Clone)", After(output, "> look"));
+        Assert.Contains("effects [RoP_InvisibleOn,RoP_Seen]", Script.After(output, "> look"));
+        Assert.Contains("target Player(Clone)", Script.After(output, "> look"));
     }
 
     [Fact]
@@ -28,7 +26,7 @@ public class MovementTests
         Assert.Matches(@"Player\(Clone\) at \(0\.00, 1\d\.\d\d, 1\d\.\d\d\) velocity \(0\.00, 6\.00, 10\.39\) .*\[RoP_FlightOn\]", output);
         Assert.Matches(@"velocity \(0\.00, 1\d\.\d\d, 2\d\.\d\d\) .*\[RoP_FlightOn\]", output);
         Assert.Contains("[message] You drift down", output);
-        Assert.Matches(@"velocity \(0\.00, -\d+\.\d\d, 0\.00\) .*\[RoP_Glide\]", After(output, "> look"));
+        Assert.Matches(@"velocity \(0\.00, -\d+\.\d\d, 0\.00\) .*\[RoP_Glide\]", Script.After(output, "> look"));
     }
 
     [Fact]
@@ -41,6 +39,6 @@ public class MovementTests
         Assert.Matches(@"gd_king\(Clone\) at \([\d.]+, 0\.00, 0\.00\) .* effects \[\]", held);
         Assert.Contains("Power of Gravity off.", output);
         Assert.Matches(@"Abomination fell 5\.\d m and took 3\d damage", output);
-        Assert.Matches(@"Abomination\(Clone\) at \(0\.00, 0\.00, .* health 76\d", After(output, "> look"));
+        Assert.Matches(@"Abomination\(Clone\) at \(0\.00, 0\.00, .* health 76\d", Script.After(output, "> look"));
     }
 }

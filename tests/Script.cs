@@ -27,4 +27,11 @@ public static class Script
         Directory.Delete(folder, true);
         return (output, config);
     }
+
+    /// <summary>The output from the last time the line appears.</summary>
+    public static string After(string output, string line) => output.Substring(output.LastIndexOf(line));
+
+    /// <summary>The output from the first time the line appears up to the last.</summary>
+    public static string Between(string output, string line) =>
+        output.Substring(output.IndexOf(line), output.LastIndexOf(line) - output.IndexOf(line));
 }

@@ -27,6 +27,6 @@ public class SkyTests
         Assert.Contains("[message] Time is already turning", output);
         Assert.Matches(@"time 223\d\.\d day False", output);
         Assert.Contains("[message] You call up the day", output);
-        Assert.Contains("day True", output.Substring(output.LastIndexOf("> look")));
+        Assert.Contains("day True", Script.After(output, "> look"));
     }
 }

@@ -3,8 +3,6 @@ using Xunit;
 /// <summary>Time, Stillness and Perception, run through the host.</summary>
 public class TimeTests
 {
-    private static string After(string output, string line) => output.Substring(output.LastIndexOf(line));
-
     [Fact]
     public void TimeSlowsEnemiesAndTheirAnimationUntilPressedAgain()
     {
@@ -12,7 +10,7 @@ public class TimeTests
             "press P", "wait 1", "look", "press P", "wait 2", "look");
         Assert.Contains("velocity (0.00, 0.00, -1.20) health 800 stamina 100 effects [RoP_Slowed] animation 0.3", output);
         Assert.Contains("Power of Time off.", output);
-        Assert.Contains("velocity (0.00, 0.00, -4.00) health 800 stamina 100 effects [] target", After(output, "> look"));
+        Assert.Contains("velocity (0.00, 0.00, -4.00) health 800 stamina 100 effects [] target", Script.After(output, "> look"));
     }
 
     [Fact]
@@ -21,8 +19,8 @@ public class TimeTests
         var output = Script.Run("devcommands", "rings give time", "rings give force", "equip RoP_RingTime",
             "spawn Abomination 0 15", "press P", "wait 1", "equip RoP_RingForce", "wait 2", "look");
         Assert.Contains("Power of Time off.", output);
-        Assert.DoesNotContain("RoP_Slowed", After(output, "> look"));
-        Assert.DoesNotContain("animation", After(output, "> look"));
+        Assert.DoesNotContain("RoP_Slowed", Script.After(output, "> look"));
+        Assert.DoesNotContain("animation", Script.After(output, "> look"));
     }
 
     [Fact]
@@ -36,7 +34,7 @@ public class TimeTests
         Assert.Matches(@"Greydwarf\(Clone\) at \(0\.00, 0\.00, 3[0-4]\.\d\d\) velocity \(0\.00, 0\.00, -4\.00\)", still);
         Assert.Matches(@"Eikthyr\(Clone\) at \([5-8]\.\d\d, 0\.00, 0\.00\) velocity \(-4\.00", still);
         Assert.Contains("Power of Stillness off.", output);
-        Assert.Matches(@"Greydwarf\(Clone\) at \(0\.00, 0\.00, [7-9]\.\d\d\) velocity \(0\.00, 0\.00, -4\.00\)", After(output, "> look"));
+        Assert.Matches(@"Greydwarf\(Clone\) at \(0\.00, 0\.00, [7-9]\.\d\d\) velocity \(0\.00, 0\.00, -4\.00\)", Script.After(output, "> look"));
     }
 
     [Fact]
