@@ -30,11 +30,12 @@ public class TimeTests
             "spawn Greydwarf 0 35", "spawn Eikthyr 10 0", "press P", "wait 1", "look", "press P", "wait 0.5", "look");
         var still = output.Substring(output.IndexOf("> look"));
         Assert.Matches(@"water waves at 0\.[01]\d s", still);
-        Assert.Matches(@"Greydwarf\(Clone\) at \(0\.00, 0\.00, 9\.\d\d\) velocity \(0\.00, 0\.00, 0\.00\)", still);
+        Assert.Matches(@"Greydwarf\(Clone\) at \(0\.00, 0\.00, 9\.\d\d\) velocity \(0\.00, 0\.00, 0\.00\) .* animation 0 target", still);
         Assert.Matches(@"Greydwarf\(Clone\) at \(0\.00, 0\.00, 3[0-4]\.\d\d\) velocity \(0\.00, 0\.00, -4\.00\)", still);
-        Assert.Matches(@"Eikthyr\(Clone\) at \([5-8]\.\d\d, 0\.00, 0\.00\) velocity \(-4\.00", still);
+        Assert.Matches(@"Eikthyr\(Clone\) at \([5-8]\.\d\d, 0\.00, 0\.00\) velocity \(-4\.00.*\] target", still);
         Assert.Contains("Power of Stillness off.", output);
         Assert.Matches(@"Greydwarf\(Clone\) at \(0\.00, 0\.00, [7-9]\.\d\d\) velocity \(0\.00, 0\.00, -4\.00\)", Script.After(output, "> look"));
+        Assert.DoesNotContain("animation", Script.After(output, "> look"));
     }
 
     [Fact]
@@ -43,7 +44,7 @@ public class TimeTests
         var output = Script.Run("devcommands", "rings give perception", "spawn StaffFireball 0 0", "wait 0.1",
             "equip StaffFireball", "equip RoP_RingPerception", "spawn Greydwarf 0 15", "press P", "button Attack", "wait 1", "look");
         Assert.Contains("Power of Perception on: time at 10% within 30 m of you", output);
-        Assert.Matches(@"Greydwarf\(Clone\) at .* velocity \(0\.00, 0\.00, -0\.40\)", output);
+        Assert.Matches(@"Greydwarf\(Clone\) at .* velocity \(0\.00, 0\.00, -0\.40\) .* animation 0\.1 target", output);
         Assert.Matches(@"staff_fireball_projectile\(Clone\) at .* velocity \(0\.00, -?0\.\d\d, 2\.00\)", output);
     }
 }

@@ -51,10 +51,11 @@ namespace RingsOfPower
 				"Time runs slowly for the enemies round you.", RingId.Time);
 			TimeOn.m_stopMessage = "Time runs as it should again";
 			FlightOn = Make<StatusEffect>("RoP_FlightOn", "Power of Flight", "You fly.", RingId.Flight);
-			GravityOn = Make<StatusEffect>("RoP_GravityOn", "Power of Gravity", "You float.", RingId.Gravity);
+			GravityOn = Make<StatusEffect>("RoP_GravityOn", "Power of Gravity", "The enemies round you are lifted into the air, helpless.", RingId.Gravity);
 			InvisibleOn = Make<StatusEffect>("RoP_InvisibleOn", "Power of Invisibility",
 				"Enemies do not see you.", RingId.Invisibility);
 			Seen = Make<StatusEffect>("RoP_Seen", "Seen", "You have been seen.", RingId.Invisibility);
+			if (!Headless) Seen.m_icon = Icons.Seen();
 			StillnessOn = Make<StatusEffect>("RoP_StillnessOn", "Power of Stillness",
 				"The world stands still round you.", RingId.Stillness);
 			PerceptionOn = Make<StatusEffect>("RoP_PerceptionOn", "Power of Perception",

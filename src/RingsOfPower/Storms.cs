@@ -19,7 +19,7 @@ namespace RingsOfPower
             s_sky = s_sky == Sky.Storm ? Sky.Clear : Sky.Storm;
             bool storm = s_sky == Sky.Storm;
             EnvMan.instance?.SetForceEnvironment(storm ? Settings.StormEnvironment.Value : Settings.ClearEnvironment.Value);
-            player.Message(MessageHud.MessageType.Center, storm ? "A storm gathers" : "The sky clears");
+            Controls.Say(player, storm ? "A storm gathers" : "The sky clears");
         }
 
         public static void Natural(Player player)
@@ -27,7 +27,7 @@ namespace RingsOfPower
             if (s_sky == Sky.Natural) return;
             s_sky = Sky.Natural;
             EnvMan.instance?.SetForceEnvironment("");
-            player.Message(MessageHud.MessageType.Center, "The weather is the game's again");
+            Controls.Say(player, "The weather is the game's again");
         }
 
         /// <summary>During the storm, lightning strikes round the player, StrikesPerMinute on average.</summary>

@@ -4,7 +4,8 @@ using UnityEngine;
 namespace RingsOfPower
 {
     /// <summary>
-    /// The animation speed of each character: slowed by the Power of Time, and for the wearer of
+    /// The animation speed of each character: slowed by the Power of Time and by the bubbles of
+    /// Stillness and Perception, and for the wearer of
     /// the Ring of Speed quickened while attacking. The character's own speed is kept so it can be
     /// given back.
     /// </summary>
@@ -15,7 +16,7 @@ namespace RingsOfPower
 
         private static float FactorOf(Character character)
         {
-            float factor = SlowTime.FactorOf(character);
+            float factor = SlowTime.FactorOf(character) * TimeField.AnimationFactor(character);
             // A bonus of 100 doubles the speed of the wearer's attacks.
             if (character == Player.m_localPlayer && character.InAttack() &&
                 character.GetSEMan().HaveStatusEffect(Statuses.Speed.NameHash()))

@@ -289,4 +289,5 @@ namespace UnityEngine.Rendering
     public enum LightProbeUsage { Off, BlendProbes }
     public enum ReflectionProbeUsage { Off, BlendProbes }
     public enum GraphicsDeviceType { Null = 4, Vulkan = 21 }
+    public enum BlendMode { One = 1, OneMinusSrcAlpha = 10 }
 }
