@@ -28,6 +28,17 @@ public class CombatTests
     }
 
     [Fact]
+    public void FuryDrawsOneBoltPerStrikeWhenTheFirstTargetDies()
+    {
+        var output = Script.Run("devcommands", "rings give fury", "equip RoP_RingFury", "spawn Greydwarf 0 8",
+            "spawn Greydwarf 3 10", "spawn Abomination -3 12", "spawn TrollFrost 4 15", "button Attack", "wait 1", "look");
+        Assert.Contains("Power of Fury: lightning struck 4 enemies for 200 each.", output);
+        Assert.Contains("lightning: 4 bolts drawn", output);
+        Assert.Contains("fx_chainlightning_hit", output);
+        Assert.DoesNotContain("Greydwarf(Clone) at", output);
+    }
+
+    [Fact]
     public void FuryHurlsAMeteorOnTheSecondAttack()
     {
         var output = Script.Run("devcommands", "rings give fury", "equip RoP_RingFury", "spawn Abomination 0 12",

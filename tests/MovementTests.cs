@@ -22,6 +22,15 @@ public class MovementTests
     }
 
     [Fact]
+    public void TakingOffTheRingOfFlightHighUpDriftsThePlayerDownUnhurt()
+    {
+        var output = Script.Run("devcommands", "rings give flight", "equip RoP_RingFlight", "press P", "aim -90 0",
+            "move 0 1", "wait 0.9", "unequip RoP_RingFlight", "move 0 0", "wait 2", "look", "wait 2.5", "look");
+        Assert.Matches(@"Player\(Clone\) at \(0\.00, \d+\.\d\d, -?0\.00\) velocity \(0\.00, -5\.\d\d, 0\.00\) health 100 .*\[RoP_Glide\]", output);
+        Assert.Contains("at (0.00, 0.00, -0.00) velocity (0.00, 0.00, 0.00) health 100 stamina 100 effects []", Script.After(output, "> look"));
+    }
+
+    [Fact]
     public void FlightFliesWhereThePlayerLooksFasterWhenRunningAndDriftsDownAfter()
     {
         var output = Script.Run("devcommands", "rings give flight", "equip RoP_RingFlight", "press P", "aim -30 0",

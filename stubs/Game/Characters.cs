@@ -29,6 +29,8 @@ public class Character : MonoUpdater
     protected LODGroup m_lodGroup;
     protected float m_lastGroundTouch;
     protected float m_maxAirAltitude;
+    /// <summary>Set by the motion step, so a landing is charged before IsOnGround reports it.</summary>
+    protected bool m_groundContact = true;
     protected SEMan m_seman;
     protected int m_level = 1;
     protected bool m_swimming;
@@ -69,6 +71,7 @@ public class Character : MonoUpdater
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateMotion(float dt)
     {
+        m_groundContact = transform.position.y <= Physics.groundLevel + 0.05f;
         if (IsSwimming()) UpdateSwimming(dt);
         else UpdateWalking(dt);
         UpdateEyeRotation();
@@ -87,9 +90,11 @@ public class Character : MonoUpdater
             m_body.useGravity = true;
             var v = m_moveDir * speed + m_pushVelocity;
             m_pushVelocity *= Mathf.Exp(-2f * dt);
-            m_body.linearVelocity = new Vector3(v.x, m_body.linearVelocity.y, v.z);
+            float maxFall = float.MaxValue;
+            m_seman.ModifyMaxFallSpeed(ref maxFall);
+            m_body.linearVelocity = new Vector3(v.x, Mathf.Max(m_body.linearVelocity.y, -maxFall), v.z);
         }
-        if (IsOnGround())
+        if (m_groundContact)
         {
             // A player's fall ends on landing: its height is the fall damage the effects may change.
             float fall = m_maxAirAltitude - transform.position.y;
@@ -141,7 +146,7 @@ public class Character : MonoUpdater
     public bool IsOwner() => m_nview == null || m_nview.IsOwner();
     public bool IsBoss() => m_boss;
     public virtual bool IsPlayer() => false;
-    public bool IsOnGround() => transform.position.y <= Physics.groundLevel + 0.05f;
+    public bool IsOnGround() => m_groundContact;
     public bool IsSwimming() => m_swimming;
     public float GetRadius() => 0.5f;
     public float GetMass() => m_body ? m_body.mass : 50f;
@@ -430,6 +435,7 @@ public class StatusEffect : ScriptableObject
     public virtual void ModifySpeed(float baseSpeed, ref float speed, Character character, Vector3 dir) { }
     public virtual void ModifyJump(Vector3 baseJump, ref Vector3 jump) { }
     public virtual void ModifyFallDamage(float baseDamage, ref float damage) { }
+    public virtual void ModifyMaxFallSpeed(ref float speed) { }
     /// <summary>A copy under the same name, so it is found by the same hash.</summary>
     public StatusEffect CreateCopy()
     {
@@ -448,6 +454,7 @@ public class SE_Stats : StatusEffect
 
     public override void ModifySpeed(float baseSpeed, ref float speed, Character character, Vector3 dir) => speed += baseSpeed * m_speedModifier;
     public override void ModifyFallDamage(float baseDamage, ref float damage) => damage += baseDamage * m_fallDamageModifier;
+    public override void ModifyMaxFallSpeed(ref float speed) { if (m_maxMaxFallSpeed > 0f) speed = Mathf.Min(speed, m_maxMaxFallSpeed); }
 }
 
 public class SEMan
@@ -516,6 +523,11 @@ public class SEMan
     public void ModifyFallDamage(float baseDamage, ref float damage)
     {
         foreach (var effect in m_statusEffects) effect.ModifyFallDamage(baseDamage, ref damage);
+    }
+
+    public void ModifyMaxFallSpeed(ref float speed)
+    {
+        foreach (var effect in m_statusEffects) effect.ModifyMaxFallSpeed(ref speed);
     }
 
     public void OnDamaged(HitData hit, Character attacker)

@@ -74,7 +74,8 @@ namespace UnityEngine
             return c;
         }
 
-        public static void Destroy(Object o) => DestroyImmediate(o);
+        /// <summary>As in the engine, the object goes at the end of the frame, after the updates that asked for it.</summary>
+        public static void Destroy(Object o) => Engine.Later(0f, () => DestroyImmediate(o));
         public static void Destroy(Object o, float delay) => Engine.Later(delay, () => DestroyImmediate(o));
         public static void DestroyImmediate(Object o)
         {
@@ -511,12 +512,18 @@ namespace UnityEngine
             foreach (var g in s_objects.ToArray().Where(g => g && g.activeInHierarchy))
                 foreach (var particles in g.m_components.OfType<ParticleSystem>().ToArray()) particles.Step();
             RunRoutines();
+            RunLater();
+            foreach (var b in Live()) Call(b, "LateUpdate");
+            RunLater();
+        }
+
+        static void RunLater()
+        {
             foreach (var (at, action) in s_later.Where(l => l.at <= Time.time).ToArray())
             {
                 s_later.Remove((at, action));
                 action();
             }
-            foreach (var b in Live()) Call(b, "LateUpdate");
         }
 
         internal static void Later(float delay, Action action) => s_later.Add((Time.time + delay, action));
