@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using Xunit;
 
 /// <summary>Invisibility, Flight and Gravity, run through the host.</summary>
@@ -16,7 +17,7 @@ public class MovementTests
         Assert.Contains("effects [RoP_InvisibleOn,RoP_Seen]", Script.After(output, "> look"));
         Assert.Contains("target Player(Clone)", Script.After(output, "> look"));
         // The Seen icon is its own eye, not the struck-through one of Invisibility.
-        var icons = System.Text.RegularExpressions.Regex.Matches(Script.After(output, "> look"), @"icon RoP_(InvisibleOn|Seen) 64x64, (\d+) pixels");
+        var icons = Regex.Matches(Script.After(output, "> look"), @"icon RoP_(InvisibleOn|Seen) 64x64, (\d+) pixels");
         Assert.Equal(2, icons.Count);
         Assert.NotEqual(icons[0].Groups[2].Value, icons[1].Groups[2].Value);
     }

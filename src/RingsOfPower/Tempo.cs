@@ -5,9 +5,8 @@ namespace RingsOfPower
 {
     /// <summary>
     /// The animation speed of each character: slowed by the Power of Time and by the bubbles of
-    /// Stillness and Perception, and for the wearer of
-    /// the Ring of Speed quickened while attacking. The character's own speed is kept so it can be
-    /// given back.
+    /// Stillness and Perception, and for the wearer of the Ring of Speed quickened while
+    /// attacking. The character's own speed is kept so it can be given back.
     /// </summary>
     internal static class Tempo
     {

@@ -75,7 +75,7 @@ namespace UnityEngine
         }
 
         /// <summary>As in the engine, the object goes at the end of the frame, after the updates that asked for it.</summary>
-        public static void Destroy(Object o) => Engine.Later(0f, () => DestroyImmediate(o));
+        public static void Destroy(Object o) => Destroy(o, 0f);
         public static void Destroy(Object o, float delay) => Engine.Later(delay, () => DestroyImmediate(o));
         public static void DestroyImmediate(Object o)
         {
