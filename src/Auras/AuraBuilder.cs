@@ -609,9 +609,9 @@ namespace Auras
                 // 1.5 at brightness 2 gives 3. Over materials always use 1.
                 float boost = blend == Blend.Add ? strength * Mathf.Clamp(_look.Brightness, 0.05f, 4f) : 1f;
                 // Every input that changes the material is in the key. Boost is rounded to three
-                // decimals, so 1.5 × 1.1 is stored as "1.65". Only whether Convert is set is
-                // recorded, not which conversion it is.
-                string key = _shader.GetInstanceID() + "|" + texture.name + "|" + blend + "|" + boost.ToString("0.###") + "|" + fadeNearCamera + "|" + (_look.Convert != null);
+                // decimals, so 1.5 × 1.1 is stored as "1.65". With Convert set, the converted
+                // multiplier is recorded, so two conversions that tint it differently do not share.
+                string key = _shader.GetInstanceID() + "|" + texture.name + "|" + blend + "|" + boost.ToString("0.###") + "|" + fadeNearCamera + "|" + (_look.Convert != null ? _look.Convert(new Color(boost, boost, boost, 1f)).ToString() : "");
                 // Unity's bool conversion is false for a destroyed material, so a destroyed entry
                 // is rebuilt and replaced.
                 if (Materials.TryGetValue(key, out Material existing) && existing)

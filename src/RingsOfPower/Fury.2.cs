@@ -127,9 +127,11 @@ namespace RingsOfPower
         {
             eye = player.GetEyePoint();
             dir = player.GetLookDir().normalized;
-            // Hits on the wearer's own colliders are skipped; with no other hit the point lies at
-            // full range.
-            foreach (RaycastHit hit in Physics.RaycastAll(eye, dir, range, AimMask, QueryTriggerInteraction.Ignore))
+            // Hits come in no set order, so nearest first; hits on the wearer's own colliders are
+            // skipped, and with no other hit the point lies at full range.
+            RaycastHit[] hits = Physics.RaycastAll(eye, dir, range, AimMask, QueryTriggerInteraction.Ignore);
+            Array.Sort(hits, (a, b) => a.distance.CompareTo(b.distance));
+            foreach (RaycastHit hit in hits)
             {
                 if (hit.collider.GetComponentInParent<Character>() == player) continue;
                 return hit.point;

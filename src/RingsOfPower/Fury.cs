@@ -191,9 +191,11 @@ namespace RingsOfPower
             eye = player.GetEyePoint();
             dir = player.GetLookDir().normalized;
 
-            // Hits are taken in the order the array gives them, and the first whose collider is
-            // not under the player's own Character gives the point.
-            foreach (RaycastHit hit in Physics.RaycastAll(eye, dir, range, AimMask, QueryTriggerInteraction.Ignore))
+            // The engine gives the hits in no set order, so they are sorted nearest first, and the
+            // first whose collider is not under the player's own Character gives the point.
+            RaycastHit[] hits = Physics.RaycastAll(eye, dir, range, AimMask, QueryTriggerInteraction.Ignore);
+            System.Array.Sort(hits, (a, b) => a.distance.CompareTo(b.distance));
+            foreach (RaycastHit hit in hits)
             {
                 // Past the player's own colliders
                 if (!(hit.collider.GetComponentInParent<Character>() == player))

@@ -212,10 +212,10 @@ namespace RingsOfPower
 
         public static void Update()
         {
+            // The panel can go with the GUI it hangs on, while IsOpen already reads false: a
+            // destroyed panel still holds its reference, and Close lifts the block that Open set.
+            if (!ReferenceEquals(s_panel, null) && s_panel == null) { Close(); s_panel = null; return; }
             if (!IsOpen) return;
-            // The panel can go with the GUI it hangs on.
-
-            if (s_panel == null) { s_waiting = null; return; }
 
             if (s_waiting == null)
             {

@@ -511,9 +511,11 @@ namespace RingsOfPower
       {
         Rigidbody body = pair.Key;
         HeldBody held = pair.Value;
-        // Destroyed or now kinematic bodies are dropped without being given anything back.
+        // Destroyed bodies are dropped; now kinematic ones get their constraints back through
+        // Free first, so they move again once they are not kinematic.
         if (body == null || body.isKinematic)
         {
+          Free(held);
           s_bodyGone.Add(body);
           continue;
         }
