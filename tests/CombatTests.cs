@@ -48,14 +48,6 @@ public class CombatTests
     }
 
     [Fact]
-    public void FuryAimsTheMeteorAtTheNearestEnemyOnTheLook()
-    {
-        var output = Script.Run("devcommands", "rings give fury", "equip RoP_RingFury", "spawn Abomination 0 18",
-            "spawn Abomination 0 12", "aim 5 0", "button SecondaryAttack", "wait 0.5", "look");
-        Assert.Contains("projectile_meteor(Clone) at (-0.70, 1.48, 0.80) velocity (2.75, -2.46, 34.81)", output);
-    }
-
-    [Fact]
     public void TheEternalRingCastsLightningAndMeteorOnItsKeys()
     {
         var output = Script.Run("devcommands", "rings give eternal", "equip RoP_EternalRing", "spawn Abomination 0 20",

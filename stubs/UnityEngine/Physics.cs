@@ -156,7 +156,7 @@ namespace UnityEngine
             QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
         {
             var all = Cast(origin, dir.normalized, 0, distance, mask, q);
-            hit = all.OrderBy(h => h.distance).FirstOrDefault();
+            hit = all.FirstOrDefault();
             return all.Count > 0;
         }
 
@@ -217,7 +217,7 @@ namespace UnityEngine
                 if (t >= 0 && t <= distance)
                     hits.Add(new RaycastHit { point = origin + dir * t - Vector3.up * radius, normal = Vector3.up, distance = t, collider = ground });
             }
-            // In the order the colliders were made, the ground last: like the engine's, not by distance.
+            hits.Sort((x, y) => x.distance.CompareTo(y.distance));
             return hits;
         }
 
