@@ -609,9 +609,13 @@ namespace Auras
                 // 1.5 at brightness 2 gives 3. Over materials always use 1.
                 float boost = blend == Blend.Add ? strength * Mathf.Clamp(_look.Brightness, 0.05f, 4f) : 1f;
                 // Every input that changes the material is in the key. Boost is rounded to three
-                // decimals, so 1.5 × 1.1 is stored as "1.65". With Convert set, the converted
-                // multiplier is recorded, so two conversions that tint it differently do not share.
-                string key = _shader.GetInstanceID() + "|" + texture.name + "|" + blend + "|" + boost.ToString("0.###") + "|" + fadeNearCamera + "|" + (_look.Convert != null ? _look.Convert(new Color(boost, boost, boost, 1f)).ToString() : "");
+                // decimals, so 1.5 × 1.1 is stored as "1.65". The multiplier is recorded after its
+                // conversion, so two conversions that tint it differently do not share.
+                Color multiplier = new Color(boost, boost, boost, 1f);
+                // The brightness multiplier goes through the same colour conversion as the
+                // particle colours.
+                Color tint = _look.Convert != null ? _look.Convert(multiplier) : multiplier;
+                string key = _shader.GetInstanceID() + "|" + texture.name + "|" + blend + "|" + boost.ToString("0.###") + "|" + fadeNearCamera + "|" + tint;
                 // Unity's bool conversion is false for a destroyed material, so a destroyed entry
                 // is rebuilt and replaced.
                 if (Materials.TryGetValue(key, out Material existing) && existing)
@@ -622,10 +626,7 @@ namespace Auras
                 Material m = new Material(_shader);
                 m.name = "aura_" + texture.name + "_" + blend;
                 m.SetTexture("_MainTex", texture);
-                Color multiplier = new Color(boost, boost, boost, 1f);
-                // The brightness multiplier goes through the same colour conversion as the
-                // particle colours.
-                m.SetColor("_Color", _look.Convert != null ? _look.Convert(multiplier) : multiplier);
+                m.SetColor("_Color", tint);
                 m.SetFloat("_Mode", blend == Blend.Add ? 4f : 2f);
                 m.SetFloat("_ColorMode", 0f);
                 m.SetFloat("_BlendOp", 0f);
