@@ -143,11 +143,11 @@ namespace RingsOfPower
             // The first row sits 100 below the top, and each later row RowHeight lower. With
             // height 708, row 0 is at y 254 and row 16 at 254 − 544 = −290, above the Close button
             // at −324.
-            float top2 = height / 2f - 100f;
+            float firstRow = height / 2f - 100f;
             for (int i = 0; i < s_rows.Count; i++)
             {
                 Row row = s_rows[i];
-                float y = top2 - i * RowHeight;
+                float y = firstRow - i * RowHeight;
                 // If the created object has no legacy Text component, label is null and the
                 // default alignment stays.
                 Text label = Text(p, row.Label, new Vector2(-95f, y), 16, Color.white, 380f).GetComponent<Text>();
@@ -276,9 +276,9 @@ namespace RingsOfPower
                         continue;                                        
                 }
 
-                // Values from 330 upward are dropped, along with each modifier key. A modifier is
-                // therefore only recorded as held alongside another key.
-                if ((int)key >= 330 || key == KeyCode.LeftShift || key == KeyCode.RightShift || key == KeyCode.LeftControl ||
+                // Joystick buttons, from JoystickButton0 upward, are dropped, along with each
+                // modifier key. A modifier is therefore only recorded as held alongside another key.
+                if (key >= KeyCode.JoystickButton0 || key == KeyCode.LeftShift || key == KeyCode.RightShift || key == KeyCode.LeftControl ||
                     key == KeyCode.RightControl || key == KeyCode.LeftAlt || key == KeyCode.RightAlt || key == KeyCode.LeftCommand ||
                     key == KeyCode.RightCommand || key == KeyCode.LeftMeta || key == KeyCode.RightMeta || key == KeyCode.LeftWindows ||
                     key == KeyCode.RightWindows || key == KeyCode.AltGr)
