@@ -129,7 +129,7 @@ internal static class Commands {
                 break;
 
             case "altar":
-                GameObject altarPrefab = ZNetScene.instance.GetPrefab("RoP_EternalAltar");
+                GameObject altarPrefab = ZNetScene.instance.GetPrefab(Rings.AltarPrefab);
                 if (altarPrefab != null) {
                     Vector3 at = player.transform.position + player.transform.forward * 4f;
                     // The altar is set at ground height under the point 4 units ahead; if its
@@ -177,8 +177,8 @@ internal static class Commands {
             string state = held.Contains(def.Id)
                 ? Controls.Worn?.Id == def.Id || (def.Weapon && Controls.FuryHeld) ? "worn" : "carried"
                 : "not carried";
-            string me = def.HasGuardian ? "; guarded in " + def.BiomeName : "; forged at the altar in the Ashlands";
-            sb.Append($"\n  {def.Name}: {state}{me}");
+            string origin = def.HasGuardian ? "; guarded in " + def.BiomeName : "; forged at the altar in the Ashlands";
+            sb.Append($"\n  {def.Name}: {state}{origin}");
         }
 
         return sb.ToString();

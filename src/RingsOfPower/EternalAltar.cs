@@ -103,7 +103,7 @@ namespace RingsOfPower
         /// </summary>
         public static void AddPrefab(Shader standard)
         {
-            var prefab = PrefabManager.Instance.CreateEmptyPrefab("RoP_EternalAltar", true);
+            var prefab = PrefabManager.Instance.CreateEmptyPrefab(Rings.AltarPrefab, true);
             // Persistent, so placed altars are saved with the world.
             prefab.GetComponent<ZNetView>().m_persistent = true;
             var pieceLayer = LayerMask.NameToLayer("piece");
