@@ -107,7 +107,7 @@ namespace Auras
                 main.startSizeX = 2f;
                 main.startSizeY = 3f;
                 main.startSizeZ = 1f;
-                main.startColor = C(_def.Glow, _def.Dark ? 0.052f : 0.096f);
+                main.startColor = Converted(_def.Glow, _def.Dark ? 0.052f : 0.096f);
                 main.maxParticles = 4;
                 Rate(halo, 0.5f);
                 NoShape(halo);
@@ -400,7 +400,7 @@ namespace Auras
                 main.startLifetime = 3.6f;
                 main.startSize = 1f;
                 // Radiance takes the last palette colour.
-                main.startColor = C(_def.Palette[_def.Palette.Length - 1], 0.32f);
+                main.startColor = Converted(_def.Palette[_def.Palette.Length - 1], 0.32f);
                 main.maxParticles = 8;
                 // 0.68 per second × 3.6 seconds is about 2.4 rings alive, well under the cap of 8.
                 Rate(ps, 0.68f);
@@ -575,7 +575,7 @@ namespace Auras
                 return curve;
             }
 
-            private Color C(Color colour, float alpha)
+            private Color Converted(Color colour, float alpha)
             {
                 // Alpha is set after conversion, so Convert can never change the transparency.
                 Color c = _look.Convert != null ? _look.Convert(colour) : colour;
@@ -592,7 +592,7 @@ namespace Auras
                 GradientColorKey[] keys = new GradientColorKey[Mathf.Max(n, 2)];
                 for (int i = 0; i < keys.Length; i++)
                 {
-                    Color c = C(colours[Mathf.Min(i, n - 1)], 1f);
+                    Color c = Converted(colours[Mathf.Min(i, n - 1)], 1f);
                     // Keys are spaced evenly, e.g. three colours sit at 0, 0.5 and 1.
                     keys[i] = new GradientColorKey(c, keys.Length == 1 ? 0f : (float)i / (keys.Length - 1));
                 }

@@ -96,9 +96,7 @@ internal static class Controls {
             Offer(Settings.MenuKey, () => KeyMenu.Toggle());
         }
 
-        // This is the same test as TakesInput: if TakeInput could not be found, input is assumed
-        // allowed.
-        if ((s_takeInput == null || (bool)s_takeInput.Invoke(player, null)) && !KeyMenu.IsOpen && !player.IsDead()) {
+        if (TakesInput(player) && !KeyMenu.IsOpen && !player.IsDead()) {
             OfferPowers(player);
         }
 
