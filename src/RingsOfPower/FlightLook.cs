@@ -151,8 +151,8 @@ namespace RingsOfPower
             // smooths to 0.5. Anything at or under 1 m/s gives 0, and 10 m/s or more gives 1.
             float travelling = Smooth(Mathf.Clamp01((speed - 1f) / Mathf.Max(1f, fastSpeed * 0.45f)));
 
-            // the angle of travel between the way the player points and the way they
-            // are moving.
+            // The angle of travel, between the way the player points and the way they are
+            // moving.
             float along = Vector3.Dot(velocity, forward);
             float rise = Vector3.Dot(velocity, up);
             float lateral = Vector3.Dot(velocity, right);
@@ -161,7 +161,7 @@ namespace RingsOfPower
             // −35°.
             float pitch = Mathf.Clamp(speed > 0.5f ? Mathf.Atan2(along, rise) * Mathf.Rad2Deg : 0f, -35f, 150f) * travelling;
 
-            // and a breath at rest.
+            // And a breath at rest.
             float rest = 1f - travelling;
             // At rest, the sway adds up to ±3°, with a period of about 5.7 s.
             float banking = pitch + Mathf.Sin(time * 1.1f) * 3f * rest;
@@ -174,8 +174,8 @@ namespace RingsOfPower
             // carries the whole body under them.
             rig.Hips.rotation = attitude * rig.Hips.rotation;
 
-            // the body's axes after the tilt.
-            Vector3 u = attitude * up;
+            // The body's axes after the tilt.
+            Vector3 upward = attitude * up;
             Vector3 outward = attitude * forward;
             Vector3 wide = attitude * right;
 
@@ -185,7 +185,7 @@ namespace RingsOfPower
             Turn(rig.Chest, -8f * travelling * blend, wide);
             Turn(rig.Neck, -25f * travelling * blend, wide);
 
-            // the arms, from hanging slightly spread at rest to swept along the body
+            // The arms, from hanging slightly spread at rest to swept along the body
             // in travel. A character attacking or blocking keeps the game's arms.
             float flutter;
             if (!armsFree)
@@ -200,10 +200,10 @@ namespace RingsOfPower
                     // s is −1 for the left side and +1 for the right, so each target is mirrored
                     // across the body.
                     Vector3 across = wide * s;
-                    Vector3 fortyFive = (u * 0.95f + across * 0.22f + outward * 0.12f).normalized;
-                    Vector3 level = (-u * 0.85f + across * (0.75f + flutter) + outward * 0.20f).normalized;
-                    Vector3 rush = (u + across * 0.10f + outward * 0.05f).normalized;
-                    Vector3 straight = (-u * 0.65f + across * 0.35f + outward * 0.60f).normalized;
+                    Vector3 fortyFive = (upward * 0.95f + across * 0.22f + outward * 0.12f).normalized;
+                    Vector3 level = (-upward * 0.85f + across * (0.75f + flutter) + outward * 0.20f).normalized;
+                    Vector3 rush = (upward + across * 0.10f + outward * 0.05f).normalized;
+                    Vector3 straight = (-upward * 0.65f + across * 0.35f + outward * 0.60f).normalized;
                     // The shoulder is aimed before the elbow, so Aim on the elbow sees where the
                     // hand has moved to.
                     Aim(shoulder, elbow, Vector3.Slerp(level, fortyFive, travelling), blend);
@@ -211,7 +211,7 @@ namespace RingsOfPower
                 }
             }
 
-            // the legs behind and a little apart, with a slow sway at rest.
+            // The legs behind and a little apart, with a slow sway at rest.
             flutter = Mathf.Sin(time * 1.3f) * 0.12f * rest;
             for (int s = -1; s <= 1; s += 2)
             {
@@ -223,12 +223,12 @@ namespace RingsOfPower
                 Vector3 aside = wide * s;
                 // flex has opposite signs on the two sides, so the legs sway out of step.
                 float flex = s * flutter;
-                Vector3 tucked = (-u + aside * 0.06f).normalized;
-                Vector3 thrown = (-u + aside * 0.08f + outward * (0.32f + flex)).normalized;
-                Vector3 tight = (-u + aside * 0.03f - outward * 0.04f).normalized;
-                Vector3 extended = (-u - outward * (0.6f - flex)).normalized;
-                Vector3 crossing = (-u - outward * 0.25f).normalized;
-                Vector3 inward = (outward * 0.35f - u * 0.95f).normalized;
+                Vector3 tucked = (-upward + aside * 0.06f).normalized;
+                Vector3 thrown = (-upward + aside * 0.08f + outward * (0.32f + flex)).normalized;
+                Vector3 tight = (-upward + aside * 0.03f - outward * 0.04f).normalized;
+                Vector3 extended = (-upward - outward * (0.6f - flex)).normalized;
+                Vector3 crossing = (-upward - outward * 0.25f).normalized;
+                Vector3 inward = (outward * 0.35f - upward * 0.95f).normalized;
                 // Hip, knee, ankle is aimed in that order, each from the positions the previous
                 // turn left behind.
                 Aim(hip, knee, Vector3.Slerp(thrown, tucked, travelling), blend);
@@ -237,7 +237,7 @@ namespace RingsOfPower
             }
         }
 
-        /// bone points at what it was bent towards, by however much the weight is worth.
+        /// Turns the bone so it points at direction, by however much the weight is worth.
         private static void Aim(Transform bone, Transform child, Vector3 direction, float weight)
         {
             // The bone's current direction is taken from its position to its child's.
@@ -251,7 +251,7 @@ namespace RingsOfPower
             bone.rotation = Quaternion.Slerp(Quaternion.identity, full, weight) * bone.rotation;
         }
 
-        /// turns one bone about an axis in world space.
+        /// Turns one bone about an axis in world space.
         private static void Turn(Transform bone, float degrees, Vector3 axis)
         {
             // Turns smaller than a hundredth of a degree are skipped.
@@ -266,7 +266,7 @@ namespace RingsOfPower
             return x * x * (3f - 2f * x);
         }
 
-        /// every bone the pose is made of.
+        /// Every bone the pose is made of.
         public sealed class Rig
         {
             public Transform Hips, Spine, Chest, Neck;
@@ -280,7 +280,7 @@ namespace RingsOfPower
             /// </summary>
             private bool _holding;
 
-            /// read every bone's pose and notice whether one took it away last frame
+            /// Reads every bone's pose and notices whether one took it away last frame.
             internal void Begin()
             {
                 // Built once, on first use. It lists exactly the bones Pose rotates; hands and
@@ -310,7 +310,7 @@ namespace RingsOfPower
                 _holding = true;
             }
 
-            /// leave the bones as the game has them, so landing is the game's own pose.
+            /// Leaves the bones as the game has them, so landing is the game's own pose.
             public void Release()
             {
                 if (!_holding) return;
@@ -319,7 +319,7 @@ namespace RingsOfPower
                 _holding = false;
             }
 
-            /// null where the model has been rearranged: a pose that cannot name every
+            /// Null where the model has been rearranged: a pose that cannot name every
             /// joint cannot be made to fit one that has lost them.
             public static Rig Find(Transform root)
             {
