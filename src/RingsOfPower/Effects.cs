@@ -41,13 +41,13 @@ namespace RingsOfPower
                 // ZNetView.Awake registers the view as soon as the instance wakes up, long
                 // before anything can stop it: the effect has to be kept out of the world
                 // database while its prefab is being copied.
-                bool disable = ZNetView.m_forceDisableInit;
+                bool before = ZNetView.m_forceDisableInit;
                 ZNetView.m_forceDisableInit = true;
                 GameObject instance;
                 // The earlier value is put back rather than false, so a caller that had already
                 // set the flag keeps it; the finally also restores it when Instantiate throws.
                 try { instance = Object.Instantiate(prefab, position, rotation); }
-                finally { ZNetView.m_forceDisableInit = disable; }
+                finally { ZNetView.m_forceDisableInit = before; }
                 // These instances are never registered with the network, so a plain timed Destroy
                 // removes them.
                 Object.Destroy(instance, keepSeconds);

@@ -171,7 +171,7 @@ namespace RingsOfPower
             body.angularVelocity = Vector3.zero;
 
             // Capping how fast the body can reorient keeps a sharp turn smooth.
-            s_body(player).rotation = Quaternion.RotateTowards(body.rotation, s_lookYaw(player), TurnSpeed * dt);
+            body.rotation = Quaternion.RotateTowards(body.rotation, s_lookYaw(player), TurnSpeed * dt);
 
             s_updateEyes?.Invoke(player, null);
             // The current height is written back on every flying step, so the caller's value never

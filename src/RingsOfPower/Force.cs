@@ -102,8 +102,7 @@ namespace RingsOfPower
         /// character; bosses only when allowed, other players only when both have PvP on.
         internal static bool IsTarget(Player player, Character target, bool bosses)
         {
-            // The cast makes this a plain reference comparison between the two objects.
-            if (target == null || target == (Character)player || target.IsDead()) return false;
+            if (target == null || target == player || target.IsDead()) return false;
             if (target.IsBoss() && !bosses) return false;
             if (target.IsPlayer()) return player.IsPVPEnabled() && target.IsPVPEnabled();
             // For any other target, the answer is whatever BaseAI.IsEnemy reports for the pair.

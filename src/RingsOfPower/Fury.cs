@@ -198,7 +198,7 @@ namespace RingsOfPower
             foreach (RaycastHit hit in hits)
             {
                 // Past the player's own colliders
-                if (!(hit.collider.GetComponentInParent<Character>() == player))
+                if (hit.collider.GetComponentInParent<Character>() != player)
                 {
                     return hit.point;
                 }
