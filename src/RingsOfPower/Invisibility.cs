@@ -180,9 +180,9 @@ namespace RingsOfPower
         /// </summary>
         private static ZDO ZdoOf(Character character)
         {
-            Player prefab = character as Player;
-            if (prefab == null || prefab == null) return null;
-            ZNetView view = s_view(prefab);
+            Player player = character as Player;
+            if (player == null) return null;
+            ZNetView view = s_view(player);
             return view != null && view.IsValid() ? view.GetZDO() : null;
         }
 
@@ -321,7 +321,7 @@ namespace RingsOfPower
             {
                 // Runs before Damage is applied. Only a hit whose attacker is the local player, on
                 // something other than that player, opens a reveal window.
-                if (On == false || hit == null) return;
+                if (!On || hit == null) return;
                 Player player = Player.m_localPlayer;
                 if (player == null || __instance == player) return;
                 if (hit.GetAttacker() == player) Reveal(player);
