@@ -167,8 +167,6 @@ namespace RingsOfPower
 			RingsPlugin.Instance.StartCoroutine(PlaceMissing(null));
 		}
 
-		private static bool s_placingGuard => s_placing;
-
 		public static void PlaceNow(Terminal terminal)
 		{
 			if(ZNet.instance == null || !ZNet.instance.IsServer())
@@ -176,7 +174,7 @@ namespace RingsOfPower
 				terminal?.AddString("Only the host of the world can place the sites.");
 				return;
 			}
-			if(s_placingGuard)
+			if(s_placing)
 			{
 				terminal?.AddString("Already placing; wait a moment.");
 				return;
@@ -367,10 +365,10 @@ namespace RingsOfPower
 		{
 			if(!search.Found)
 			{
-				string give = "No spot was found for " + what +
+				string message = "No spot was found for " + what +
 					": the ground it needs may all be explored already.";
-				RingsPlugin.Log.LogError(give);
-				terminal?.AddString(give);
+				RingsPlugin.Log.LogError(message);
+				terminal?.AddString(message);
 				return;
 			}
 
