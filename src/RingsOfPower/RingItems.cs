@@ -380,10 +380,10 @@ namespace RingsOfPower
                  "vfx_StaffShield", "vfx_GoblinShield", "vfx_Firework_Sparkler"
              })
             {
-                var source_prefab = PrefabManager.Instance.GetPrefab(name);
-                if (!source_prefab) continue;
+                var sourcePrefab = PrefabManager.Instance.GetPrefab(name);
+                if (!sourcePrefab) continue;
 
-                foreach (var renderer in source_prefab.GetComponentsInChildren<Renderer>(true))
+                foreach (var renderer in sourcePrefab.GetComponentsInChildren<Renderer>(true))
                 {
                     foreach (var material in renderer.sharedMaterials)
                     {

@@ -216,7 +216,7 @@ namespace RingsOfPower
 				if(Force.IsTarget(player, who, bosses))
 				{
 					// Matches the slow's pulse; a later pulse lengthens it through SlowShot.
-					SlowShot(shot, factor, Time.time + 1.5f);
+					SlowShot(shot, factor, Time.time + SE_RingSlow.Pulse);
 				}
 			}
 		}
