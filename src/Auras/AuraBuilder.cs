@@ -159,7 +159,7 @@ namespace Auras
                 // The fade gradient is white, so it scales only the alpha of the start colour and
                 // leaves the hue alone.
                 Fade(ps,
-                    (0f, 0f), (0.3f, 1f), (0.7f, PointSpeed), (1f, 0f));
+                    (0f, 0f), (0.3f, 1f), (0.7f, 0.8f), (1f, 0f));
                 Size(ps,
                     (0f, 0.7f), (1f, 1.25f));
 
@@ -174,7 +174,7 @@ namespace Auras
                 ParticleSystem ps = New("haze", new Vector3(0f, 0.85f, 0f), Quaternion.identity, false, false);
                 ParticleSystem.MainModule main = ps.main;
                 main.startLifetime = new ParticleSystem.MinMaxCurve(2.1f, 3.3f);
-                main.startSize = new ParticleSystem.MinMaxCurve(0.4f, DesignSpeed);
+                main.startSize = new ParticleSystem.MinMaxCurve(0.4f, 0.75f);
                 main.startRotation = new ParticleSystem.MinMaxCurve(0f, Mathf.PI * 2f);
                 main.startColor = Random(_def.Dark ? new[] { _def.Glow, _def.Glow } : _def.Palette, _def.Dark ? 0.03f : 0.042f);
                 main.maxParticles = Mathf.CeilToInt(rate * 3.3f * 1.3f) + 4;
@@ -194,7 +194,7 @@ namespace Auras
                 Fade(ps,
                     (0f, 0f), (0.3f, 1f), (0.65f, 0.7f), (1f, 0f));
                 Size(ps,
-                    (0f, DesignSpeed), (1f, 1.2f));
+                    (0f, 0.75f), (1f, 1.2f));
 
                 ParticleSystemRenderer renderer = Renderer(ps);
                 renderer.sharedMaterial = Mat(AuraTextures.Glow, Blend.Add, 1f, true);
@@ -208,7 +208,7 @@ namespace Auras
                 // normal speed.
                 ParticleSystem ps = New("wisps", new Vector3(0f, 0.05f, 0f), Quaternion.identity, false, true);
                 ParticleSystem.MainModule main = ps.main;
-                main.startLifetime = new ParticleSystem.MinMaxCurve(PointSpeed, 1.5f);
+                main.startLifetime = new ParticleSystem.MinMaxCurve(0.8f, 1.5f);
                 main.startSize = new ParticleSystem.MinMaxCurve(0.05f, 0.1f);
                 main.startColor = Random(_def.Dark ? new[] { _def.Glow, _def.Spark } : _def.Palette, 0.5f);
                 main.maxParticles = Mathf.CeilToInt(rate * 1.5f * 1.3f) + 4;
@@ -252,7 +252,7 @@ namespace Auras
                 main.gravityModifier = new ParticleSystem.MinMaxCurve(-0.012f);
                 main.maxParticles = Mathf.CeilToInt(rate * 3f * 1.3f) + 4;
                 Rate(ps, rate);
-                Shell(ps, new Vector3(0.7f, 1f, 0.7f), PointSpeed);
+                Shell(ps, new Vector3(0.7f, 1f, 0.7f), 0.8f);
 
                 ParticleSystem.VelocityOverLifetimeModule velocity = ps.velocityOverLifetime;
                 velocity.enabled = true;
@@ -265,7 +265,7 @@ namespace Auras
 
                 Wander(ps, 0.14f, 0.7f);
                 Fade(ps,
-                    (0f, 0f), (0.2f, 1f), (0.7f, PointSpeed), (1f, 0f));
+                    (0f, 0f), (0.2f, 1f), (0.7f, 0.8f), (1f, 0f));
                 Size(ps,
                     (0f, 0.6f), (0.3f, 1f), (1f, 0.3f));
 
@@ -281,7 +281,7 @@ namespace Auras
                 main.startColor = Random(_def.Dark ? new[] { _def.Glow, _def.Spark } : _def.Palette, 1f);
                 main.maxParticles = Mathf.CeilToInt(rate * 3.6f * 1.3f) + 4;
                 Rate(ps, rate);
-                FlatCircle(ps, 0.6f, PointSpeed);
+                FlatCircle(ps, 0.6f, 0.8f);
 
                 ParticleSystem.VelocityOverLifetimeModule velocity = ps.velocityOverLifetime;
                 velocity.enabled = true;
@@ -292,7 +292,7 @@ namespace Auras
 
                 Wander(ps, 0.1f, 0.7f);
                 Fade(ps,
-                    (0f, 0f), (0.2f, 1f), (0.7f, PointSpeed), (1f, 0f));
+                    (0f, 0f), (0.2f, 1f), (0.7f, 0.8f), (1f, 0f));
                 Size(ps,
                     (0f, 0.5f), (0.3f, 1f), (1f, 0.4f));
 
@@ -350,7 +350,7 @@ namespace Auras
                 rotation.z = Between(-2.5f, 2.5f);
 
                 Fade(ps,
-                    (0f, 0f), (0.12f, 1f), (PointSpeed, 1f), (1f, 0f));
+                    (0f, 0f), (0.12f, 1f), (0.8f, 1f), (1f, 0f));
 
                 Renderer(ps).sharedMaterial = Mat(AuraTextures.Petal, Blend.Over, 1f, false);
             }
@@ -382,7 +382,7 @@ namespace Auras
                 rotation.z = Between(-0.4f, 0.4f);
 
                 Fade(ps,
-                    (0f, 0f), (0.25f, 1f), (0.6f, PointSpeed), (1f, 0f));
+                    (0f, 0f), (0.25f, 1f), (0.6f, 0.8f), (1f, 0f));
                 Size(ps,
                     (0f, 0.6f), (1f, 1.3f));
 
