@@ -11,14 +11,14 @@ namespace Auras
     /// </summary>
     internal sealed class BodyFit : MonoBehaviour
     {
-        public const string First = "model";
-        public const string Second = "model_F";
+        public const string Masculine = "model";
+        public const string Feminine = "model_F";
         public const string Slim = "model_FF";
 
         /// <summary>
         /// Shows the masculine model until the first Apply.
         /// </summary>
-        public string Shown { get; private set; } = First;
+        public string Shown { get; private set; } = Masculine;
 
         private const string FeminineFigureGuid = "com.skaket.valheim.femininefigure";
         private const float CheckSeconds = 1f;
@@ -44,9 +44,9 @@ namespace Auras
             if (bodyShape == 1)
             {
                 if (FeminineFigureInstalled && holder.Find(Slim)) return Slim;
-                if (holder.Find(Second)) return Second;
+                if (holder.Find(Feminine)) return Feminine;
             }
-            return First;
+            return Masculine;
         }
 
         private void OnEnable() { Apply(); }

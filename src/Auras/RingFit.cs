@@ -35,7 +35,7 @@ namespace Auras
         {
             new RingFit
             {
-                Name = BodyFit.First, Body = "body",
+                Name = BodyFit.Masculine, Body = "body",
                 Centre = new Vector3(-0.61691f, 0.94004f, -0.07649f),
                 Axis = new Vector3(-0.66288f, -0.74842f, 0.02138f),
                 Top = new Vector3(-0.74859f, 0.66304f, -0f),
@@ -44,7 +44,7 @@ namespace Auras
             },
             new RingFit
             {
-                Name = BodyFit.Second, Body = "bodyfem",
+                Name = BodyFit.Feminine, Body = "bodyfem",
                 Centre = new Vector3(-0.61691f, 0.94004f, -0.07649f),
                 Axis = new Vector3(-0.66288f, -0.74842f, 0.02138f),
                 Top = new Vector3(-0.74859f, 0.66304f, -0f),

@@ -140,8 +140,8 @@ namespace RingsOfPower
                 var set = new GameObject(fit.Name) { layer = prefab.layer };
                 set.transform.SetParent(fingerVisual.transform, false);
                 RingModel.BuildWorn(set.transform, fit, materials, prefab.layer);
-                // One model is built per body fit, and only the fit named "model" starts visible.
-                set.SetActive(fit.Name == "model");
+                // One model is built per body fit, and only the masculine fit starts visible.
+                set.SetActive(fit.Name == BodyFit.Masculine);
             }
 
             fingerVisual.AddComponent<BodyFit>();
@@ -388,7 +388,7 @@ namespace RingsOfPower
                     foreach (var material in renderer.sharedMaterials)
                     {
                         if (material && material.shader &&
-                            material.shader.name == "Particles/Standard Unlit2")
+                            material.shader.name == AuraBuilder.ShaderName)
                         {
                             source = "material '" + material.name + "' of the game's " + name;
                             return material.shader;
@@ -398,7 +398,7 @@ namespace RingsOfPower
             }
 
             var shader = Resources.FindObjectsOfTypeAll<Shader>()
-                .FirstOrDefault(s => s.name == "Particles/Standard Unlit2" && s.isSupported);
+                .FirstOrDefault(s => s.name == AuraBuilder.ShaderName && s.isSupported);
             source = shader ? "the shaders in memory, by name" : "nowhere";
             return shader;
         }
