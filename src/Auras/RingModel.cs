@@ -232,8 +232,8 @@ namespace Auras
                 for (int r = 0; r < rings; r++)
                 {
                     // The last sample wraps back to the first to close the loop.
-                    int ro = (r + 1) % rings;
-                    shape.Quad(start + r * 2, start + r * 2 + 1, start + ro * 2 + 1, start + ro * 2);
+                    int nextRing = (r + 1) % rings;
+                    shape.Quad(start + r * 2, start + r * 2 + 1, start + nextRing * 2 + 1, start + nextRing * 2);
                 }
             }
             return shape.ToMesh("aura_ring_band_" + fit.Name);

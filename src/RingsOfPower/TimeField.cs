@@ -975,7 +975,7 @@ namespace RingsOfPower
           // 0.5 halves velocity and quarters gravity; going back to 1 doubles and quadruples them.
           float ratio = factor / held.Applied;
           ref Vector3 velocity = ref s_shotVelocity(__instance);
-          velocity = velocity * ratio;
+          velocity *= ratio;
           __instance.m_gravity *= ratio * ratio;
           held.Applied = factor;
         }
