@@ -31,7 +31,7 @@ namespace Auras
         /// Looked up in the loaded plugin list once, then cached.
         /// </summary>
         internal static bool FeminineFigureInstalled =>
-            _feminineFigure ?? (_feminineFigure = Chainloader.PluginInfos.ContainsKey(FeminineFigureGuid)) == true;
+            _feminineFigure ??= Chainloader.PluginInfos.ContainsKey(FeminineFigureGuid);
 
         /// <summary>
         /// Which of a hand's bodies is showing. A feminine body prefers the slim

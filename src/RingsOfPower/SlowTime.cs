@@ -62,9 +62,9 @@ namespace RingsOfPower
 		public static bool AnyHeld { get { return s_held.Count > 0; } }
 
 		// A shot's speed and owner are private fields of the game's projectile.
-		private static readonly HarmonyLib.AccessTools.FieldRef<Projectile, Vector3> s_shotVelocity;
+		private static readonly AccessTools.FieldRef<Projectile, Vector3> s_shotVelocity;
 
-		private static readonly HarmonyLib.AccessTools.FieldRef<Projectile, Character> s_shotOwner;
+		private static readonly AccessTools.FieldRef<Projectile, Character> s_shotOwner;
 
 		private sealed class SlowedShot
 		{
@@ -82,7 +82,7 @@ namespace RingsOfPower
 				"Time runs slowly for you.", RingId.Time);
 		}
 
-		private static HarmonyLib.AccessTools.FieldRef<Projectile, T> Field<T>(string name)
+		private static AccessTools.FieldRef<Projectile, T> Field<T>(string name)
 		{
 			try
 			{
