@@ -29,9 +29,6 @@ namespace RingsOfPower
 		private const int GuardianTries = 60000;
 		private const int AltarTries = 30000;
 
-		private const string AltarSite = "RoP_AltarSite";
-		private const string AltarPrefab = "RoP_EternalAltar";
-
 		private static bool s_placing;
 		private static ZoneSystem s_doneFor;
 
@@ -80,8 +77,8 @@ namespace RingsOfPower
 
 			try
 			{
-				GameObject altar = Container(AltarSite, 8f, "Altar of Power");
-				Child(altar, AltarPrefab, Vector3.zero);
+				GameObject altar = Container(Rings.AltarLocation, 8f, EternalAltar.Title);
+				Child(altar, Rings.AltarPrefab, Vector3.zero);
 				Add(altar, Heightmap.Biome.AshLands, 8f);
 				placed++;
 			}
@@ -198,7 +195,7 @@ namespace RingsOfPower
 					lines.Add(def.Name + ": " + Describe(def.LairLocation));
 				}
 			}
-			lines.Add("Altar: " + Describe(AltarSite));
+			lines.Add("Altar: " + Describe(Rings.AltarLocation));
 			return lines;
 		}
 
@@ -217,9 +214,9 @@ namespace RingsOfPower
 					placed.Add(new Finder.Site { Name = def.Name, Position = lair.m_position });
 				}
 			}
-			if(Find(AltarSite, out ZoneSystem.LocationInstance altar))
+			if(Find(Rings.AltarLocation, out ZoneSystem.LocationInstance altar))
 			{
-				placed.Add(new Finder.Site { Name = "Altar of Power", Position = altar.m_position });
+				placed.Add(new Finder.Site { Name = EternalAltar.Title, Position = altar.m_position });
 			}
 			return placed;
 		}
@@ -329,7 +326,7 @@ namespace RingsOfPower
 
 				// The altar wants an island ringed by lava; the best spot found is taken
 				// if none is ringed well enough.
-				if(!Find(AltarSite, out _))
+				if(!Find(Rings.AltarLocation, out _))
 				{
 					var search = new Search(world.GetSeed() + 104729);
 					// Stops as soon as a spot reaches GoodIsland, or after AltarTries points.
@@ -349,7 +346,7 @@ namespace RingsOfPower
 							"the best spot has lava on " + (search.BestScore * 100f).ToString("0") +
 							"% of its surroundings.");
 					}
-					Register(AltarSite, "the altar", search, taken, terminal);
+					Register(Rings.AltarLocation, "the altar", search, taken, terminal);
 				}
 				terminal?.AddString("Sites placed. 'rings where' lists them.");
 			}
