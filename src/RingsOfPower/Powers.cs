@@ -442,7 +442,7 @@ namespace RingsOfPower
         private static class Humanoid_ShowHandItems_Patch
         {
             /// <summary>
-            /// The lambda's value false skips the game's method while the dash's key is held.
+            /// Returning false skips the game's method while the dash's key is held.
             /// </summary>
             private static bool Prefix(Humanoid __instance)
                 => !Swallowed(__instance);
