@@ -170,7 +170,7 @@ namespace RingsOfPower
 
             player.UseStamina(stamina);
 
-            float duration = Mathf.Max(Skin, Settings.DashDuration.Value);
+            float duration = Mathf.Max(0.05f, Settings.DashDuration.Value);
             s_player = player;
             s_body = body;
             s_move = move;
